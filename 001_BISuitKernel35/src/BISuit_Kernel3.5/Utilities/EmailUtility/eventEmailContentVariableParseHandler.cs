@@ -1,0 +1,4 @@
+namespace PrilaNor.BISuit.Utilities.Email
+{
+    public delegate string eventEmailContentVariableParseHandler(string origContent);
+}
