@@ -17,7 +17,7 @@ namespace PrilaNor.BISuit.Utilities.Email
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(string.Format("<{0}","table"));
+            sb.Append(string.Format("<{0}>","table"));
             clsEmailTableHead objEmailHead = new clsEmailTableHead(PickupSegement(_mailTableContent, "thead", 0,false),_tblData);
             sb.Append(objEmailHead.ToString());
             clsEmailTableBody objEmailBody = new clsEmailTableBody(PickupSegement(_mailTableContent, "tbody", 0,false),_tblData);

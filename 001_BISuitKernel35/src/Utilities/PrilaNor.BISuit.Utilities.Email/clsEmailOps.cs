@@ -190,6 +190,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                 sHTMLBodyContent = ParseMailBodyContent(sHTMLBodyContent, tblData);
                 //start to fetch attachments or embeeded images and append to body content and mail content
                 AppendAttachments(mail, execCaseID, sTaskID, sEmailID, ref sHTMLBodyContent);
+                mail.Body = sHTMLBodyContent;
 
                 try
                 {

@@ -966,8 +966,8 @@ namespace PrilaNor.BISuit.Utilities.Excel
                 case eChartType.Line:
                     ExcelLineChart newLineChart = sheetObj.Drawings.AddChart(finalPivotChartName,
                                                                              eChartType.Line,
-                                                                             sourcePivotTableObj,
-                                                                             eEditAs.TwoCell) as ExcelLineChart;
+                                                                             sourcePivotTableObj) as ExcelLineChart;
+                    newLineChart.EditAs = eEditAs.TwoCell;
                     newLineChart.SetPosition(sheetInfo.StartRowIndex - 1, 0,
                                                      sheetInfo.StartColumnIndex - 1, 0);
                     newLineChart.SetSize(sheetInfo.ChartWidth, sheetInfo.ChartHeight);
@@ -978,8 +978,8 @@ namespace PrilaNor.BISuit.Utilities.Excel
                 case eChartType.Pie:
                     ExcelPieChart newPieChart = sheetObj.Drawings.AddChart(finalPivotChartName,
                                                                            eChartType.Pie,
-                                                                           sourcePivotTableObj,
-                                                                           eEditAs.TwoCell) as ExcelPieChart;
+                                                                           sourcePivotTableObj) as ExcelPieChart;
+                    newPieChart.EditAs = eEditAs.TwoCell;
                     newPieChart.SetPosition(sheetInfo.StartRowIndex - 1, 0,
                                                      sheetInfo.StartColumnIndex - 1, 0);
                     newPieChart.SetSize(sheetInfo.ChartWidth, sheetInfo.ChartHeight);
@@ -990,8 +990,8 @@ namespace PrilaNor.BISuit.Utilities.Excel
                 case eChartType.BarClustered:
                     ExcelBarChart newBarChart = sheetObj.Drawings.AddChart(finalPivotChartName,
                                                                            eChartType.BarClustered,
-                                                                           sourcePivotTableObj,
-                                                                           eEditAs.TwoCell) as ExcelBarChart;
+                                                                           sourcePivotTableObj) as ExcelBarChart;
+                    newBarChart.EditAs = eEditAs.TwoCell;
                     newBarChart.SetPosition(sheetInfo.StartRowIndex - 1, 0,
                                                      sheetInfo.StartColumnIndex - 1, 0);
                     newBarChart.SetSize(sheetInfo.ChartWidth, sheetInfo.ChartHeight);

@@ -1,0 +1,24 @@
+namespace PrilaNor.BISuit.DataAccess
+{
+    public class clsConnectionCredential
+    {
+        public enuDataSourceCategory DataSourceCategory = enuDataSourceCategory.Mock;
+        public string DataSourceName = string.Empty;
+        public string DatabaseName = string.Empty;
+        public string DatabaseID = string.Empty;
+        public int ServicePort = 0;
+        public string AccountName = string.Empty;
+        public string AccountPwd = string.Empty;
+
+        public bool IsEmpty
+        {
+            get { return string.IsNullOrWhiteSpace(DataSourceName); }
+        }
+
+        public string GetConnectionString()
+        {
+            return string.Format("Server={0};Port={1};Database={2};User ID={3};Password={4};AllowUserVariables=true",
+                DataSourceName, ServicePort > 0 ? ServicePort : 3306, DatabaseName, AccountName, AccountPwd);
+        }
+    }
+}
