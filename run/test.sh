@@ -1,0 +1,13 @@
+#!/bin/bash
+# One command on a clean checkout of a fresh machine: installs what is missing, starts the peers and the service node,
+# builds and runs the tests.
+set -e
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+PKGS="mono-complete mono-fastcgi-server4 nginx-light mariadb-server libgdiplus openssh-server curl"
+if ! dpkg -s $PKGS >/dev/null 2>&1; then
+  apt-get update -q
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q $PKGS
+fi
+"$ROOT/run/start.sh"
+dotnet test "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" --logger "console;verbosity=normal" 2>&1 | tee /tmp/bisuit-test.log
+test "${PIPESTATUS[0]}" -eq 0
