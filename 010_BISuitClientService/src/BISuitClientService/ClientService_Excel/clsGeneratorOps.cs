@@ -452,7 +452,7 @@ namespace PrilaNor.BISuit.Utilities.Excel
 
                         // 2. 获取Sheet对应的数据源工作表名称
                         tmpSheetInfo.SourceSheetName = clsArrayOpr.GetHashTableString(tmpHashTable, "DataSourceObjectName").Trim('[', ']');
-                        if (string.IsNullOrWhiteSpace(clsArrayOpr.GetHashTableString(tmpHashTable, "DataLocationX"))) tmpSheetInfo.StartRowIndex = 0;
+                        if (string.IsNullOrWhiteSpace(clsArrayOpr.GetHashTableString(tmpHashTable, "DataLocationX"))) tmpSheetInfo.StartRowIndex = 1;
                         else tmpSheetInfo.StartRowIndex = clsArrayOpr.GetHashTableInt(tmpHashTable, "DataLocationX");
                         if (string.IsNullOrWhiteSpace(clsArrayOpr.GetHashTableString(tmpHashTable, "DataLocationY"))) tmpSheetInfo.StartColumnIndex = 1;
                         else tmpSheetInfo.StartColumnIndex = clsArrayOpr.GetHashTableInt(tmpHashTable, "DataLocationY");

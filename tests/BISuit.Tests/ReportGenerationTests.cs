@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using OfficeOpenXml;
+using OfficeOpenXml.Drawing.Chart;
+using Xunit;
+using static BISuit.Tests.TestPlatform;
+
+namespace BISuit.Tests
+{
+    public class ReportGenerationTests
+    {
+        private static string NewGeneratorTask(string suffix)
+        {
+            Exec("DELETE FROM PLT_PlatformConfigure");
+            Exec("INSERT INTO PLT_PlatformConfigure (ConfigID, FolderForGenerator) VALUES ('P1', '/tmp/bisuit-reports')");
+            string taskID = NewTask("ReportGeneration", null, null, "DB_PLATFORM");
+            Exec("INSERT INTO PKG_TaskGenerator VALUES ({0}, {1}, 'Sales {{@Region}}', {2})", NewID("G"), taskID, suffix);
+            Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceSQLScript) VALUES ({0}, {1}, 1, 'RawData', 'Data', {2})",
+                NewID("SH"), taskID, "SELECT 'North' AS Region, 'pen' AS Item, 2 AS Qty UNION ALL SELECT 'South', 'pen', 3 UNION ALL SELECT 'North', 'ink', 5");
+            Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceObjectName, DataObjectName, PivotRowFields, PivotColumnFields, PivotValueFields) " +
+                "VALUES ({0}, {1}, 2, 'Pivot', 'Pivot', '[Data]', 'QtyPivot', '[Item]', '[Region]', 'Sum of [Qty]')", NewID("SH"), taskID);
+            return taskID;
+        }
+
+        [Fact]
+        public void GenerateReport_WritesDataPivotAndChartSheets_AndPublishesTheFile()
+        {
+            string taskID = NewGeneratorTask(".xlsx");
+            Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceObjectName, DataObjectName, DataObjectType, ChartTitle, DataObjectWidth, DataObjectHeight) " +
+                "VALUES ({0}, {1}, 3, 'Chart', 'Chart', '[Pivot],[QtyPivot]', 'QtyChart', 'BarClustered', 'Qty by item', 500, 300)", NewID("SH"), taskID);
+            string caseID = NewID("C");
+            string execTaskID = NewCase(caseID, taskID)[0];
+            Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'Region', 'All')", caseID);
+
+            Invoke("ReportGeneration", caseID, execTaskID, taskID);
+
+            Assert.Equal("ReportGenerationSuccessful", Status(execTaskID));
+            JObject results = JObject.Parse(Convert.ToString(Scalar("SELECT ExecResults FROM EXEC_Task WHERE ExecTaskID = {0}", execTaskID)));
+            Assert.Equal("Sales All.xlsx", (string)results["FileName"]);
+            string fileName = string.Empty;
+            byte[] content = new PrilaNor.BISuit.BizLogic.ServiceManagement.clsServiceBasicDataOpr().PickUpGeneratorFile(taskID, caseID, ref fileName);
+            using (ExcelPackage package = new ExcelPackage(new MemoryStream(content)))
+            {
+                ExcelWorksheet data = package.Workbook.Worksheets["Data"];
+                Assert.Equal("Region", data.Cells[1, 1].Value);
+                Assert.Equal(5.0, Convert.ToDouble(data.Cells[4, 3].Value));
+                var pivot = package.Workbook.Worksheets["Pivot"].PivotTables["QtyPivot"];
+                Assert.Equal("Item", pivot.RowFields.Single().Name);
+                Assert.Equal("Region", pivot.ColumnFields.Single().Name);
+                Assert.Equal("Sum of Qty", pivot.DataFields.Single().Name);
+                ExcelChart chart = package.Workbook.Worksheets["Chart"].Drawings["QtyChart"] as ExcelChart;
+                Assert.Equal(eChartType.BarClustered, chart.ChartType);
+                Assert.Equal("Qty by item", chart.Title.Text);
+            }
+        }
+
+        [Fact]
+        public void GenerateReport_SuffixOtherThanXlsx_EndsHandlingFailed()
+        {
+            string taskID = NewGeneratorTask(".xls");
+            string caseID = NewID("C");
+            string execTaskID = NewCase(caseID, taskID)[0];
+            Invoke("ReportGeneration", caseID, execTaskID, taskID);
+            Assert.Equal("HandlingFailed", Status(execTaskID));
+            Assert.Contains("HandlingFailed: Current service only support to generate the .xlsx file.", Log(execTaskID));
+        }
+    }
+}
