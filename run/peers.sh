@@ -1,7 +1,7 @@
 #!/bin/bash
 # Starts the peers the service node and its tests need, each once: MariaDB (platform databases, account, schema),
 # sshd on 127.0.0.1:2222 with the local user bisuitsftp, the SMTP peer on 127.0.0.1:2525,
-# and the WeChat work API stand-in on 127.0.0.1:8701.
+# the WeChat work API stand-in on 127.0.0.1:8701 and the SharePoint stand-in on 127.0.0.1:8702.
 set -e
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 STATE=/tmp/bisuit-peers; mkdir -p $STATE
@@ -36,4 +36,5 @@ start_py() { # name, command...
 }
 start_py smtp python3 "$ROOT/stubs/smtp_peer.py" 2525 $STATE/mail
 start_py wechat python3 "$ROOT/stubs/wechat_stub.py" 8701
+start_py sharepoint python3 "$ROOT/stubs/sharepoint_stub.py" 8702 $STATE/sharepoint
 sleep 1

@@ -243,7 +243,7 @@ CREATE TABLE IF NOT EXISTS PKG_TaskFileCopy (
 CREATE TABLE IF NOT EXISTS PKG_TaskFileCopySrcItems (
   SrcItemID VARCHAR(50) PRIMARY KEY,
   FileCopyID VARCHAR(50) NOT NULL,
-  LocationCategory VARCHAR(30) NOT NULL,      -- SFTP, SharePoint, ShareFolder, Generator, Customized
+  LocationCategory VARCHAR(30) NOT NULL,      -- SFTP, SharePoint, ShareFolder, GeneratedReport (a name holding 'Generate'), Customized
   SrcLocationID VARCHAR(50) NULL,             -- a DatabaseID, or the generator's TaskID
   SubFolderName VARCHAR(300) NULL,
   SpecificFileName VARCHAR(300) NULL,

@@ -11,7 +11,7 @@ namespace BISuit.Tests
 {
     public class ReportGenerationTests
     {
-        private static string NewGeneratorTask(string suffix)
+        internal static string NewGeneratorTask(string suffix)
         {
             Exec("DELETE FROM PLT_PlatformConfigure");
             Exec("INSERT INTO PLT_PlatformConfigure (ConfigID, FolderForGenerator) VALUES ('P1', '/tmp/bisuit-reports')");

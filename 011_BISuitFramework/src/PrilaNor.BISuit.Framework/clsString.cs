@@ -5,18 +5,22 @@ namespace PrilaNor.BISuit.Framework
 {
     public class clsString
     {
+        /// <summary>
+        /// Joins two path parts with the split char (an empty first part gives a leading split char)
+        /// </summary>
         public static string CombinePathWithChar(string firstPath, string secondPath, char splitChar)
         {
-            firstPath = firstPath ?? string.Empty;
-            secondPath = secondPath ?? string.Empty;
-            if (string.IsNullOrEmpty(firstPath)) return secondPath;
-            if (string.IsNullOrEmpty(secondPath)) return firstPath;
-            return firstPath.TrimEnd('\\', '/') + splitChar + secondPath.TrimStart('\\', '/');
+            return (firstPath ?? string.Empty).TrimEnd('\\', '/') + splitChar + (secondPath ?? string.Empty).TrimStart('\\', '/');
         }
 
+        /// <summary>
+        /// Joins two path parts into a slash path (SFTP, URLs), backslashes turned into slashes
+        /// </summary>
         public static string CombinePathWithSlash(string firstPath, string secondPath)
         {
-            return CombinePathWithChar(firstPath, secondPath, '/');
+            firstPath = StdPathWithSplitChar(firstPath, "/").TrimEnd('/');
+            secondPath = StdPathWithSplitChar(secondPath, "/").TrimStart('/');
+            return string.IsNullOrEmpty(firstPath) ? secondPath : firstPath + "/" + secondPath;
         }
 
         public static string StdPathWithSplitChar(string pathName, string splitChar)

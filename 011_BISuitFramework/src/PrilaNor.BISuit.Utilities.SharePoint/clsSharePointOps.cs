@@ -29,7 +29,7 @@ namespace PrilaNor.BISuit.Utilities.SharePoint
         public override int UploadFile(string dstFolderName, string fileName, byte[] arrFileContent, bool isOverwriteExistingFile)
         {
             CreateFolder(dstFolderName);
-            string folderURL = GetServerRelativeURL(clsString.CombinePathWithSlash(_relativedSubFolderName, dstFolderName));
+            string folderURL = GetServerRelativeURL(dstFolderName);
             if (!isOverwriteExistingFile && GetFileNames(folderURL).Contains(fileName))
             {
                 return 0;
@@ -46,7 +46,7 @@ namespace PrilaNor.BISuit.Utilities.SharePoint
         public override List<clsFolderInfo> GetFileList(string relativedDstFolder, string fileNameFilter, bool includingSubFolder)
         {
             List<clsFolderInfo> folderList = new List<clsFolderInfo>();
-            ScanFolder(GetServerRelativeURL(relativedDstFolder), new clsFileNameMatcher(fileNameFilter), includingSubFolder, folderList);
+            ScanFolder(clsString.CombinePathWithSlash(_rootFolderName, relativedDstFolder).TrimEnd('/'), new clsFileNameMatcher(fileNameFilter), includingSubFolder, folderList);
             return folderList;
         }
 
@@ -56,7 +56,7 @@ namespace PrilaNor.BISuit.Utilities.SharePoint
             foreach (string folderName in clsString.CombinePathWithSlash(_relativedSubFolderName, subFolderName).Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 folderPath = clsString.CombinePathWithSlash(folderPath, folderName);
-                string body = string.Format("{{\"__metadata\":{{\"type\":\"SP.Folder\"}},\"ServerRelativeUrl\":\"{0}\"}}", GetServerRelativeURL(folderPath));
+                string body = string.Format("{{\"__metadata\":{{\"type\":\"SP.Folder\"}},\"ServerRelativeUrl\":\"{0}\"}}", clsString.CombinePathWithSlash(_rootFolderName, folderPath));
                 MakeRequest("folders", "POST", Encoding.UTF8.GetBytes(body));
             }
         }
