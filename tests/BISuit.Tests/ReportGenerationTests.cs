@@ -11,16 +11,18 @@ namespace BISuit.Tests
 {
     public class ReportGenerationTests
     {
-        internal static string NewGeneratorTask(string suffix)
+        private const string RawScript = "SELECT 'North' AS Region, 'pen' AS Item, 2 AS Qty UNION ALL SELECT 'South', 'pen', 3 UNION ALL SELECT 'North', 'ink', 5";
+
+        internal static string NewGeneratorTask(string suffix, string rawScript = RawScript, string valueFields = "Sum of [Qty]")
         {
             Exec("DELETE FROM PLT_PlatformConfigure");
             Exec("INSERT INTO PLT_PlatformConfigure (ConfigID, FolderForGenerator) VALUES ('P1', '/tmp/bisuit-reports')");
             string taskID = NewTask("ReportGeneration", null, null, "DB_PLATFORM");
             Exec("INSERT INTO PKG_TaskGenerator VALUES ({0}, {1}, 'Sales {{@Region}}', {2})", NewID("G"), taskID, suffix);
             Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceSQLScript) VALUES ({0}, {1}, 1, 'RawData', 'Data', {2})",
-                NewID("SH"), taskID, "SELECT 'North' AS Region, 'pen' AS Item, 2 AS Qty UNION ALL SELECT 'South', 'pen', 3 UNION ALL SELECT 'North', 'ink', 5");
+                NewID("SH"), taskID, rawScript);
             Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceObjectName, DataObjectName, PivotRowFields, PivotColumnFields, PivotValueFields) " +
-                "VALUES ({0}, {1}, 2, 'Pivot', 'Pivot', '[Data]', 'QtyPivot', '[Item]', '[Region]', 'Sum of [Qty]')", NewID("SH"), taskID);
+                "VALUES ({0}, {1}, 2, 'Pivot', 'Pivot', '[Data]', 'QtyPivot', '[Item]', '[Region]', {2})", NewID("SH"), taskID, valueFields);
             return taskID;
         }
 
@@ -56,15 +58,46 @@ namespace BISuit.Tests
             }
         }
 
-        [Fact]
-        public void GenerateReport_SuffixOtherThanXlsx_EndsHandlingFailed()
+        private static string[] Generate(string taskID)
         {
-            string taskID = NewGeneratorTask(".xls");
             string caseID = NewID("C");
             string execTaskID = NewCase(caseID, taskID)[0];
+            Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'Region', 'All')", caseID);
             Invoke("ReportGeneration", caseID, execTaskID, taskID);
-            Assert.Equal("HandlingFailed", Status(execTaskID));
-            Assert.Contains("HandlingFailed: Current service only support to generate the .xlsx file.", Log(execTaskID));
+            return new[] { Status(execTaskID) }.Concat(Log(execTaskID)).ToArray();
+        }
+
+        [Fact]
+        public void GenerateReport_SubQueryBatches_FillOneSheetUnderOneHeader()
+        {
+            string taskID = NewGeneratorTask(".xlsx", "SELECT Region, Item, Qty FROM (" + RawScript + ") t WHERE Item IN ((##SubQuery##)) ORDER BY Qty " +
+                "##SubQuery[2,0]## SELECT 'ink' UNION ALL SELECT 'cap' UNION ALL SELECT 'pen'", "Count of [Qty]");
+            string caseID = NewID("C");
+            string execTaskID = NewCase(caseID, taskID)[0];
+            Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'Region', 'All')", caseID);
+            Invoke("ReportGeneration", caseID, execTaskID, taskID);
+            Assert.Equal("ReportGenerationSuccessful", Status(execTaskID));
+            string fileName = string.Empty;
+            using (ExcelPackage package = new ExcelPackage(new MemoryStream(new PrilaNor.BISuit.BizLogic.ServiceManagement.clsServiceBasicDataOpr().PickUpGeneratorFile(taskID, caseID, ref fileName))))
+            {
+                ExcelWorksheet data = package.Workbook.Worksheets["Data"];
+                Assert.Equal(new object[] { "Item", "ink", "pen", "pen", null }, Enumerable.Range(1, 5).Select(r => data.Cells[r, 2].Value).ToArray());
+            }
+        }
+
+        [Fact]
+        public void GenerateReport_ErrorBranches_EndHandlingFailed()
+        {
+            Assert.Contains("HandlingFailed: Current service only support to generate the .xlsx file.", Generate(NewGeneratorTask(".xls")));
+
+            string[] result = Generate(NewGeneratorTask(".xlsx", RawScript, "Qty"));
+            Assert.Equal("HandlingFailed", result[0]);
+            Assert.Contains("HandlingFailed: Value field setting format is incorrect, please follow this kind of format: Sum of [your field name]", result);
+
+            string taskID = NewGeneratorTask(".xlsx");
+            Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceObjectName, DataObjectName) " +
+                "VALUES ({0}, {1}, 3, 'Chart', 'Chart', '[Pivot],[QtyPivot]', 'QtyChart')", NewID("SH"), taskID);
+            Assert.Contains("HandlingFailed: User must point out specific chart type.", Generate(taskID));
         }
     }
 }

@@ -13,7 +13,7 @@ namespace PrilaNor.BISuit.BizLogic.ServiceManagement
     {
         /// <summary>a customized parameter of the case is written {@ParamName} in a script or text</summary>
         public const string c_ParameterPattern = @"\{@([A-Za-z0-9_]+)\}";
-        /// <summary>##SubQuery[count,inOneSheet]## sub query script, at the end of the main query holding (##SubQuery##)</summary>
+        /// <summary>##SubQuery[count,inOneSheet]## sub query script, at the end of the main query holding IN ((##SubQuery##))</summary>
         public const string c_SubQueryPattern = @"##SubQuery\[(\d+),([01])\]##(.*)$";
 
         private clsDataAccessOpr _CurDataProvider = null;
