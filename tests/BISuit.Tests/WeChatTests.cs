@@ -21,7 +21,9 @@ namespace BISuit.Tests
             string sendTableID = NewID("DT");
             Exec("INSERT INTO COMM_DataTable (DataTableID, DatabaseID, DataTableName, WX_ServiceURL) VALUES ({0}, {1}, 'MessageSend', {2})",
                 sendTableID, appID, StubURL + "cgi-bin/message/send?access_token={ACCESS_TOKEN}");
-            string taskID = NewTask("SendMsgToWeiXin", script, script == null ? null : "DB_PLATFORM", null, sendTableID);
+            Exec("INSERT INTO COMM_DataTable (DataTableID, DatabaseID, DataTableName, WX_ServiceURL) VALUES ({0}, {1}, 'AAService', {2})",
+                NewID("DT"), appID, StubURL + "cgi-bin/media/upload?access_token={ACCESS_TOKEN}&type={TYPE}");
+            string taskID = NewTask("SendMsgToWeiXin", script, script == null ? null : "DB_PLATFORM", appID, sendTableID);
             Exec("INSERT INTO PKG_TaskWXMsg (WX_MsgID, TaskID, BatchSize, MsgType, ToObjectIDs, ObjectType, MsgContent) VALUES ({0}, {1}, {2}, {3}, {4}, 'UserID', {5})",
                 NewID("W"), taskID, batchSize, msgType, toObjectIDs, content);
             return taskID;
@@ -76,6 +78,39 @@ namespace BISuit.Tests
             Assert.Equal(new[] { "a1:" + marker + " x", "a2:" + marker + " y", "a3:" + marker + " z", "a5:" + marker + " v" },
                 Messages(marker).Select(m => m["touser"] + ":" + m["text"]["content"]).ToArray());
             Assert.Equal(4, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM EXEC_Task WHERE ExecTaskID = {0}", execTaskID)));
+        }
+
+        [Fact]
+        public void DispatchToWx_CardsCarryTheirFields_AndMediaIsUploadedFirst()
+        {
+            string marker = NewID("card");
+            string textCard = NewMessageTask(NewID("WX"), "textcard", "u1", 0, null, null);
+            Exec("UPDATE PKG_TaskWXMsg SET Msg_Ttile = {0}, Msg_Description = 'desc {{@Region}}', Msg_Url = 'http://bi/r', Msg_Btn_Text = 'More' WHERE TaskID = {1}", marker, textCard);
+            string taskCard = NewMessageTask(NewID("WX"), "taskcard", "u1", 0, null, null);
+            Exec("UPDATE PKG_TaskWXMsg SET Msg_Ttile = {0}, Msg_Description = 'approve', Msg_Url = 'http://bi/t', Msg_Task_ID = 'task-{{@Region}}', " +
+                "Msg_Task_Btn1_Key = 'yes', Msg_Task_Btn1_Name = 'Yes', Msg_Task_Btn1_Replace_Name = 'Approved', Msg_Task_Btn1_Color = 'red', Msg_Task_Btn1_IsBold = '1', " +
+                "Msg_Task_Btn2_Key = 'no', Msg_Task_Btn2_Name = 'No', Msg_Task_Btn2_Replace_Name = 'Rejected', Msg_Task_Btn2_Color = 'blue', Msg_Task_Btn2_IsBold = '0' WHERE TaskID = {1}", marker, taskCard);
+            string imageAppID = NewID("WX");
+            string image = NewMessageTask(imageAppID, "image", marker, 0, null, null);
+            Exec("INSERT INTO PKG_TaskWXMediaFiles (MediaID, WX_MsgID, MediaFileType, MediaFileName, MediaFileData) SELECT {0}, WX_MsgID, 'Image', 'a.png', 'PNG' FROM PKG_TaskWXMsg WHERE TaskID = {1}",
+                NewID("MF"), image);
+            string caseID = NewID("C");
+            string[] taskIDs = { textCard, taskCard, image };
+            string[] execTaskIDs = NewCase(caseID, taskIDs);
+            Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'Region', 'North')", caseID);
+            for (int i = 0; i < taskIDs.Length; i++)
+            {
+                Invoke("SendMsgToWeiXin", caseID, execTaskIDs[i], taskIDs[i]);
+            }
+
+            Assert.All(execTaskIDs, e => Assert.Equal("TASK_FULL_DONE", Status(e)));
+            JObject[] sent = Messages(marker);
+            Assert.Equal(JObject.Parse("{title:'" + marker + "',description:'desc North',url:'http://bi/r',btntxt:'More'}"), sent[0]["textcard"]);
+            Assert.Equal("task-North", (string)sent[1]["taskcard"]["task_id"]);
+            Assert.Equal(JArray.Parse("[{key:'yes',name:'Yes',replace_name:'Approved',color:'red',is_bold:true},{key:'no',name:'No',replace_name:'Rejected',color:'blue',is_bold:false}]"),
+                sent[1]["taskcard"]["btn"]);
+            Assert.Equal(marker, (string)sent[2]["touser"]);
+            Assert.StartsWith("media-", (string)sent[2]["image"]["media_id"]);
         }
 
         [Fact]
