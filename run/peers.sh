@@ -31,7 +31,7 @@ fi
 start_py() { # name, command...
   local name=$1; shift
   if ! [ -s $STATE/$name.pid ] || ! kill -0 "$(cat $STATE/$name.pid)" 2>/dev/null; then
-    nohup "$@" >$STATE/$name.log 2>&1 & echo $! > $STATE/$name.pid
+    nohup "$@" >$STATE/$name.log 2>&1 </dev/null & echo $! > $STATE/$name.pid
   fi
 }
 start_py smtp python3 "$ROOT/stubs/smtp_peer.py" 2525 $STATE/mail

@@ -29,7 +29,8 @@ http {
 }
 CONF
 if ! [ -s $STATE/fastcgi.pid ] || ! kill -0 "$(cat $STATE/fastcgi.pid)" 2>/dev/null; then
-  (cd "$WEB" && nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:9000 >$STATE/fastcgi.log 2>&1 & echo $! > $STATE/fastcgi.pid)
+  (cd "$WEB" && exec nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:9000 >$STATE/fastcgi.log 2>&1 </dev/null) &
+  echo $! > $STATE/fastcgi.pid
 fi
 if ! [ -s $STATE/nginx.pid ] || ! kill -0 "$(cat $STATE/nginx.pid)" 2>/dev/null; then
   nginx -c $STATE/nginx.conf

@@ -10,4 +10,7 @@ if ! dpkg -s $PKGS >/dev/null 2>&1; then
 fi
 "$ROOT/run/start.sh"
 dotnet test "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" --logger "console;verbosity=normal" 2>&1 | tee /tmp/bisuit-test.log
-test "${PIPESTATUS[0]}" -eq 0
+STATUS=${PIPESTATUS[0]}
+PASSED=$(grep -oP '^\s+Passed: \K\d+' /tmp/bisuit-test.log | tail -1); FAILED=$(grep -oP '^\s+Failed: \K\d+' /tmp/bisuit-test.log | tail -1)
+echo "${PASSED:-0} passed, ${FAILED:-0} failed"
+exit $STATUS

@@ -14,14 +14,14 @@ namespace BISuit.Tests
     {
         private const string MailFolder = "/tmp/bisuit-peers/mail";
 
-        private static string NewEmailTask(string caseID, out string execTaskID, out string emailID)
+        private static string NewEmailTask(string caseID, out string execTaskID, out string emailID, string generatorTaskID = null)
         {
             string taskID = NewTask("EmailOperation", "SELECT * FROM {@SrcTable} ORDER BY Qty", null, "DB_PLATFORM");
             string table = NewID("mail_src_");
             Exec("UPDATE PKG_TaskConfigure SET PreScriptOnDst = {0}, FinScriptOnDst = {1} WHERE TaskID = {2}",
                 "CREATE TABLE {@SrcTable} (Item VARCHAR(20), Qty INT, Price DECIMAL(10,2)); INSERT INTO {@SrcTable} VALUES ('pen', 2, 1.50), ('ink', 5, 3.25)",
                 "UPDATE {@SrcTable} SET Item = 'sent'", taskID);
-            execTaskID = NewCase(caseID, taskID)[0];
+            execTaskID = generatorTaskID == null ? NewCase(caseID, taskID)[0] : NewCase(caseID, generatorTaskID, taskID)[1];
             Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'SrcTable', {1}), ({0}, 'Region', 'North')", caseID, table);
             emailID = NewID("M");
             Exec("INSERT INTO PKG_TaskEMail VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, 'High', {7})", emailID, taskID, "Sales {@Region}\r\n" + emailID,
@@ -34,10 +34,12 @@ namespace BISuit.Tests
         [Fact]
         public void SendEmail_ReachesTheSmtpPeer()
         {
-            Exec("DELETE FROM PLT_PlatformConfigure");
-            Exec("INSERT INTO PLT_PlatformConfigure (ConfigID, EmailSMTPServer, EmailFromAddress, EmailPort, EmailIsSSL) VALUES ('P1', '127.0.0.1', 'bisuit@x.org', 2525, 0)");
+            string generatorTaskID = ReportGenerationTests.NewGeneratorTask(".xlsx");
+            Exec("UPDATE PLT_PlatformConfigure SET EmailSMTPServer = '127.0.0.1', EmailFromAddress = 'bisuit@x.org', EmailPort = 2525, EmailIsSSL = 0");
             string caseID = NewID("C"), execTaskID, emailID;
-            string table = NewEmailTask(caseID, out execTaskID, out emailID);
+            string table = NewEmailTask(caseID, out execTaskID, out emailID, generatorTaskID);
+            Invoke("ReportGeneration", caseID, Convert.ToString(Scalar("SELECT ExecTaskID FROM EXEC_Task WHERE ExecCaseID = {0} AND SortIndex = 1", caseID)), generatorTaskID);
+            Exec("INSERT INTO PKG_TaskEMailAttachments (AttachmentID, EMailID, IsTaskRelated, GenTaskID) VALUES ({0}, {1}, 1, {2})", NewID("A"), emailID, generatorTaskID);
             Exec("INSERT INTO PKG_TaskEMailAttachments (AttachmentID, EMailID, AttachmentFileName, AttachmentByteData) VALUES ({0}, {1}, 'note.txt', 'attached text')", NewID("A"), emailID);
             Exec("INSERT INTO PKG_TaskEMailEmbeddedImgs VALUES ({0}, {1}, '''logo.png''', 'PNGDATA')", NewID("I"), emailID);
 
@@ -55,6 +57,7 @@ namespace BISuit.Tests
             Assert.Contains("<p>Hello North</p><img src=\"cid:img_0\"/><table><tr><th>No</th></tr><tr><td>1</td><td>pen</td><td>1.50</td></tr><tr><td>2</td><td>ink</td><td>3.25</td></tr><tr><td>7</td><td>2.375</td></tr></table>", text);
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("attached text")), mail);
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("PNGDATA")), mail);
+            Assert.Contains("attachment; filename=\"Sales North.xlsx\"", mail);
             Assert.Equal("sent", Scalar("SELECT DISTINCT Item FROM " + table));
         }
 
