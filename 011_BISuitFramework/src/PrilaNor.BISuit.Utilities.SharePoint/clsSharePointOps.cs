@@ -61,11 +61,6 @@ namespace PrilaNor.BISuit.Utilities.SharePoint
             }
         }
 
-        public override string CombinePath(string firstPath, string secondPath)
-        {
-            return clsString.CombinePathWithSlash(firstPath, secondPath);
-        }
-
         public override string ConvertFullPathToRelatived(string pathName)
         {
             string rootFolder = GetServerRelativeURL(string.Empty);

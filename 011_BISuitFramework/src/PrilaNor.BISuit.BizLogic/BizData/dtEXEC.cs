@@ -59,14 +59,4 @@ namespace PrilaNor.BISuit.BizLogic.BizData
 
         public dtEXECExecutionVw(typLoginUserInfo loginUser) : base(loginUser, "ExecCaseID") { }
     }
-
-    public class dtEXECCaseParameter : dtInfo
-    {
-        public dtEXECCaseParameter(typLoginUserInfo loginUser) : base(loginUser, "ExecCaseID") { }
-    }
-
-    public class dtSVCOpsLog : dtInfo
-    {
-        public dtSVCOpsLog(typLoginUserInfo loginUser) : base(loginUser, "LogID") { }
-    }
 }
