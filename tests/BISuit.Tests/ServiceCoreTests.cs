@@ -153,6 +153,7 @@ namespace BISuit.Tests
             Assert.Equal(new[] { 1, 0 }, caseIDs.Select(c => Convert.ToInt32(Scalar("SELECT IsDeleted FROM EXEC_Execution WHERE ExecCaseID = {0}", c))).ToArray());
             Assert.Equal(new[] { 1, 0 }, dbNames.Select(d => Convert.ToInt32(Scalar("SELECT IsDeleted FROM COMM_Database WHERE DatabaseID = {0}", d))).ToArray());
             Exec("DROP DATABASE `" + dbNames[1] + "`");
+            Exec("UPDATE EXEC_Execution SET IsDeleted = 1 WHERE ExecCaseID = {0}", caseIDs[1]);
         }
 
         [Fact]
