@@ -8,8 +8,10 @@ if ! dpkg -s $PKGS >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q $PKGS
 fi
+# built before the node starts: a rebuild under a running node would reload its application
+dotnet build "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" -v q -nologo
 "$ROOT/run/start.sh"
-dotnet test "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" --logger "console;verbosity=normal" 2>&1 | tee /tmp/bisuit-test.log
+dotnet test "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" --no-build --logger "console;verbosity=normal" 2>&1 | tee /tmp/bisuit-test.log
 STATUS=${PIPESTATUS[0]}
 PASSED=$(grep -oP '^\s+Passed: \K\d+' /tmp/bisuit-test.log | tail -1); FAILED=$(grep -oP '^\s+Failed: \K\d+' /tmp/bisuit-test.log | tail -1)
 echo "${PASSED:-0} passed, ${FAILED:-0} failed"
