@@ -88,20 +88,25 @@ namespace PrilaNor.BISuit.BizLogic.ServiceManagement
 
         public void Update_ExecTask_Status(string execTaskID, enuTaskStatusCategory taskStatus, string execMessage, int processedCount)
         {
+            UpdateExecTask(execTaskID, taskStatus, execMessage, processedCount, null);
+        }
+
+        public void Update_ExecTask_Status(string execTaskID, enuTaskStatusCategory taskStatus, bool isInvoked, string execNode, string execMessage, string execDetail, string execResults)
+        {
+            UpdateExecTask(execTaskID, taskStatus, execMessage, 0, execResults);
+        }
+
+        private void UpdateExecTask(string execTaskID, enuTaskStatusCategory taskStatus, string execMessage, int processedCount, string execResults)
+        {
             clsQuery objQuery = new dtEXECTask(new typLoginUserInfo()).GetQuerySet();
             objQuery.mUpdateSet.AddItem("TaskStatus", taskStatus.ToString());
             objQuery.mUpdateSet.AddItem("ExecMessage", execMessage);
             objQuery.mUpdateSet.AddItem("ProcessedCount", processedCount);
             objQuery.mUpdateSet.AddItem("LastUpdateTime", clsDateTimeOpr.GetFullDateTime());
-            objQuery.mWhereSet.AddItem("ExecTaskID", execTaskID);
-            _CurDataProvider.ExecuteNonQuery(objQuery.ToString(enuQueryOperate.Update));
-        }
-
-        public void Update_ExecTask_Status(string execTaskID, enuTaskStatusCategory taskStatus, bool isInvoked, string execNode, string execMessage, string execDetail, string execResults)
-        {
-            Update_ExecTask_Status(execTaskID, taskStatus, execMessage, 0);
-            clsQuery objQuery = new dtEXECTask(new typLoginUserInfo()).GetQuerySet();
-            objQuery.mUpdateSet.AddItem("ExecResults", execResults);
+            if (execResults != null)
+            {
+                objQuery.mUpdateSet.AddItem("ExecResults", execResults);
+            }
             objQuery.mWhereSet.AddItem("ExecTaskID", execTaskID);
             _CurDataProvider.ExecuteNonQuery(objQuery.ToString(enuQueryOperate.Update));
         }
