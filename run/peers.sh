@@ -11,10 +11,8 @@ if ! mysqladmin ping >/dev/null 2>&1; then
   (mysqld_safe >/dev/null 2>&1 &)
   for i in $(seq 1 60); do mysqladmin ping >/dev/null 2>&1 && break; sleep 1; done
 fi
-for db in bisuit bisuit_test; do
-  mysql -e "CREATE DATABASE IF NOT EXISTS $db"
-  mysql $db < "$ROOT/011_BISuitFramework/sql/BISuitPlatform.sql"
-done
+mysql -e "CREATE DATABASE IF NOT EXISTS bisuit"
+mysql bisuit < "$ROOT/011_BISuitFramework/sql/BISuitPlatform.sql"
 for host in localhost 127.0.0.1; do
   mysql -e "CREATE USER IF NOT EXISTS 'bisuit'@'$host' IDENTIFIED BY 'bisuit'; GRANT ALL PRIVILEGES ON *.* TO 'bisuit'@'$host' WITH GRANT OPTION;"
 done

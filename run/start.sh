@@ -35,5 +35,5 @@ fi
 if ! [ -s $STATE/nginx.pid ] || ! kill -0 "$(cat $STATE/nginx.pid)" 2>/dev/null; then
   nginx -c $STATE/nginx.conf
 fi
-for i in $(seq 1 60); do curl -s -o /dev/null http://127.0.0.1:8080/ServiceAdapter.svc && break; sleep 1; done
+for i in $(seq 1 60); do curl -sf -o /dev/null http://127.0.0.1:8080/ServiceAdapter.svc && break; sleep 1; done
 echo "BISuit service node on http://127.0.0.1:8080/Default.aspx"

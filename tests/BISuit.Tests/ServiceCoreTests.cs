@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
+using System.Transactions;
 using PrilaNor.BISuit.BizLogic.ServiceManagement;
 using PrilaNor.BISuit.DataAccess;
 using Xunit;
@@ -42,6 +43,20 @@ namespace BISuit.Tests
             Assert.Contains("TouchResponse", output);
             output = RunMaster(string.Join(" ", "LogicSwitcher", caseID, execTasks[0], taskID));
             Assert.Contains("InvokeDataFlowTaskResponse", output);
+            Assert.Equal("Completed_Success", Status(execTasks[0]));
+            Assert.Equal("Ready", Status(execTasks[1]));
+        }
+
+        [Fact]
+        public void InvokeDataFlowTask_UnderAnAmbientTransaction_EachStatementStandsOnItsOwn()
+        {
+            string caseID = NewID("C");
+            string taskID = NewTask("LogicSwitcher");
+            string[] execTasks = NewCase(caseID, taskID, NewTask("PreSQLScript"));
+            using (new TransactionScope())
+            {
+                Invoke("LogicSwitcher", caseID, execTasks[0], taskID);
+            }
             Assert.Equal("Completed_Success", Status(execTasks[0]));
             Assert.Equal("Ready", Status(execTasks[1]));
         }

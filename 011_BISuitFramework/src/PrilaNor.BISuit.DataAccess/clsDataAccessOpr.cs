@@ -9,7 +9,8 @@ namespace PrilaNor.BISuit.DataAccess
 
         public clsDataAccessOpr(string connectionString)
         {
-            _connectionString = connectionString;
+            //each statement stands on its own: no connection enlists in an ambient System.Transactions transaction
+            _connectionString = new MySqlConnectionStringBuilder(connectionString) { AutoEnlist = false }.ConnectionString;
         }
 
         public DataTable ExecuteTable(string sqlScript)
