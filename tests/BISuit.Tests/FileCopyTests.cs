@@ -37,7 +37,7 @@ namespace BISuit.Tests
         [Fact]
         public void FileCopy_BetweenSftpAndSharePoint_AndFromGeneratorAndStoredSources()
         {
-            string src = NewID("src_"), toSftp = NewID("dst_"), toSharePoint = NewID("sp_"), back = NewID("back_"), note = NewID("note_") + ".txt";
+            string src = NewID("src_"), toSftp = NewID("dst_"), toSharePoint = NewID("sp_"), back = NewID("back_"), note = NewID("note_") + ".txt", reports = NewID("rep_");
             Directory.CreateDirectory(SftpHome + src + "/sub");
             File.WriteAllText(SftpHome + src + "/a.csv", "a");
             File.WriteAllText(SftpHome + src + "/b.txt", "b");
@@ -54,7 +54,9 @@ namespace BISuit.Tests
                 NewFileCopyTask("DB_SFTP", toSftp, false, new object[] { "SFTP", "DB_SFTP", src, null, null }),
                 NewFileCopyTask("DB_SP", toSharePoint, false, new object[] { "SFTP", "DB_SFTP", src, null, null }),
                 NewFileCopyTask("DB_SFTP", back, false, new object[] { "SharePoint", "DB_SP", toSharePoint, null, null }),
-                NewFileCopyTask("DB_SFTP", string.Empty, false, new object[] { "GeneratedReport", generatorTaskID, null, null, null },
+                NewFileCopyTask("DB_SFTP", reports, false, new object[] { "GeneratedReport", generatorTaskID, null, null, null },
+                    new object[] { "Customized", null, null, note, System.Text.Encoding.UTF8.GetBytes("stored") }),
+                NewFileCopyTask("DB_SP", reports, false, new object[] { "GeneratedReport", generatorTaskID, null, null, null },
                     new object[] { "Customized", null, null, note, System.Text.Encoding.UTF8.GetBytes("stored") })
             };
             string caseID = NewID("C");
@@ -76,8 +78,11 @@ namespace BISuit.Tests
             Assert.Equal("c", File.ReadAllText(SharePointLibrary + toSharePoint + "/sub/c.csv"));
             Assert.Contains("Completed: 1 files copied from " + src + "/sub", Log(execTaskIDs[2]));
             Assert.Equal(new[] { "old", "c" }, new[] { "/a.csv", "/sub/c.csv" }.Select(f => File.ReadAllText(SftpHome + back + f)).ToArray());
-            Assert.True(File.Exists(SftpHome + "Sales All.xlsx"));
-            Assert.Equal("stored", File.ReadAllText(SftpHome + note));
+            foreach (string dstFolder in new[] { SftpHome + reports, SharePointLibrary + reports })
+            {
+                Assert.True(File.Exists(dstFolder + "/Sales All.xlsx"));
+                Assert.Equal("stored", File.ReadAllText(dstFolder + "/" + note));
+            }
         }
 
         [Fact]

@@ -200,7 +200,7 @@ namespace PrilaNor.BISuit.Utilities.File
                             }
 
                             //transfer file
-                            fileCopiedInStep = dstFileAccess.UploadFile(dstFolderPattern, specificFileName, fileData, isOverwrite);
+                            fileCopiedInStep = dstFileAccess.UploadFile(string.Empty, specificFileName, fileData, isOverwrite);
                         }
 
                         if (srcFileAccess != null)
