@@ -98,6 +98,16 @@ namespace BISuit.Tests
             Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceObjectName, DataObjectName) " +
                 "VALUES ({0}, {1}, 3, 'Chart', 'Chart', '[Pivot],[QtyPivot]', 'QtyChart')", NewID("SH"), taskID);
             Assert.Contains("HandlingFailed: User must point out specific chart type.", Generate(taskID));
+
+            // through the node: its working folder stays in the web root, which the next build of the node must pass over
+            taskID = NewGeneratorTask(".xlsx");
+            Exec("INSERT INTO PKG_TaskGeneratorSheets (SheetID, TaskID, SheetIndex, SheetCategory, SheetName, DataSourceObjectName, DataObjectName, DataObjectType) " +
+                "VALUES ({0}, {1}, 3, 'Chart', 'Chart', '[Pivot],[QtyPivot]', 'QtyChart', 'ColumnClustered')", NewID("SH"), taskID);
+            string caseID = NewID("C");
+            string execTaskID = NewCase(caseID, taskID)[0];
+            ServiceCoreTests.RunMaster(string.Join(" ", "ReportGeneration", caseID, execTaskID, taskID));
+            Assert.Equal("HandlingFailed", Status(execTaskID));
+            Assert.Contains("HandlingFailed: Currently only BarClustered, Line, Pie are allowed for pivot chart generation.", Log(execTaskID));
         }
     }
 }

@@ -197,7 +197,7 @@ namespace BISuit.Tests
             Assert.Equal("Not defined parameters: Missing;", info);
         }
 
-        private static string RunMaster(string arguments)
+        internal static string RunMaster(string arguments)
         {
             var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash", "../../../../../stubs/master.sh " + arguments)
             {
