@@ -25,6 +25,9 @@ if ! [ -s $STATE/sshd.pid ] || ! kill -0 "$(cat $STATE/sshd.pid)" 2>/dev/null; t
   mkdir -p /run/sshd; ssh-keygen -A >/dev/null
   /usr/sbin/sshd -p 2222 -o ListenAddress=127.0.0.1 -o PasswordAuthentication=yes -o PidFile=$STATE/sshd.pid
 fi
+# the node trusts an SFTP server only with the host key that its account's known_hosts holds
+mkdir -p ~/.ssh; ssh-keygen -R '[127.0.0.1]:2222' >/dev/null 2>&1 || true
+ssh-keyscan -p 2222 127.0.0.1 >> ~/.ssh/known_hosts 2>/dev/null
 
 start_py() { # name, command...
   local name=$1; shift

@@ -46,6 +46,9 @@ namespace BISuit.Tests
             System.Diagnostics.Process.Start("chmod", "600 " + SftpHome + src + "/locked.csv").WaitForExit();
             Directory.CreateDirectory(SharePointLibrary + toSharePoint);
             File.WriteAllText(SharePointLibrary + toSharePoint + "/a.csv", "old");
+            Directory.CreateDirectory(SftpHome + toSftp);
+            File.WriteAllText(SftpHome + toSftp + "/a.csv", "old");
+            System.Diagnostics.Process.Start("chown", "-R bisuitsftp " + SftpHome + toSftp).WaitForExit();
 
             string generatorTaskID = ReportGenerationTests.NewGeneratorTask(".xlsx");
             string[] taskIDs =
@@ -69,11 +72,11 @@ namespace BISuit.Tests
             }
 
             Assert.All(execTaskIDs.Skip(1), e => Assert.Equal("Completed", Status(e)));
-            Assert.Equal(new[] { "a", "c" }, new[] { "/a.csv", "/sub/c.csv" }.Select(f => File.ReadAllText(SftpHome + toSftp + f)).ToArray());
+            Assert.Equal(new[] { "old", "c" }, new[] { "/a.csv", "/sub/c.csv" }.Select(f => File.ReadAllText(SftpHome + toSftp + f)).ToArray());
             Assert.False(File.Exists(SftpHome + toSftp + "/b.txt"));
             Assert.Contains("Error: Failed to read the file content:Permission denied", Log(execTaskIDs[1]));
             Assert.Contains("Success: File copy completed", Log(execTaskIDs[1]));
-            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM SVC_OpsLog WHERE ExecTaskID = {0} AND LogMessage = 'File copy completed'", execTaskIDs[1])));
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM SVC_OpsLog WHERE ExecTaskID = {0} AND LogMessage = 'File copy completed'", execTaskIDs[1])));
             Assert.Equal("old", File.ReadAllText(SharePointLibrary + toSharePoint + "/a.csv"));
             Assert.Equal("c", File.ReadAllText(SharePointLibrary + toSharePoint + "/sub/c.csv"));
             Assert.Contains("Completed: 1 files copied from " + src + "/sub", Log(execTaskIDs[2]));
@@ -83,6 +86,29 @@ namespace BISuit.Tests
                 Assert.True(File.Exists(dstFolder + "/Sales All.xlsx"));
                 Assert.Equal("stored", File.ReadAllText(dstFolder + "/" + note));
             }
+        }
+
+        [Fact]
+        public void FileCopy_ToTheSftpUserFolder_KeepsSubFolders_AndAnUnknownHostKeyIsRefused()
+        {
+            string src = NewID("src_"), sub = NewID("sub_");
+            Directory.CreateDirectory(SftpHome + src + "/" + sub);
+            File.WriteAllText(SftpHome + src + "/" + sub + "/c.csv", "c");
+            Exec("INSERT IGNORE INTO COMM_DataSource VALUES ('DS_SFTP_UNKNOWN', 'localhost', 'SFTP', 2222, 'bisuitsftp', 'bisuitsftp')");
+            Exec("INSERT IGNORE INTO COMM_Database (DatabaseID, DataSourceID, DatabaseName) VALUES ('DB_SFTP_UNKNOWN', 'DS_SFTP_UNKNOWN', 'home')");
+            string[] taskIDs =
+            {
+                NewFileCopyTask("DB_SFTP", string.Empty, false, new object[] { "SFTP", "DB_SFTP", src, null, null }),
+                NewFileCopyTask("DB_SFTP", NewID("dst_"), false, new object[] { "SFTP", "DB_SFTP_UNKNOWN", src, null, null })
+            };
+            string caseID = NewID("C");
+            string[] execTaskIDs = NewCase(caseID, taskIDs);
+            Invoke("FileCopyOperation", caseID, execTaskIDs[0], taskIDs[0]);
+            Invoke("FileCopyOperation", caseID, execTaskIDs[1], taskIDs[1]);
+
+            Assert.Equal("c", File.ReadAllText(SftpHome + sub + "/c.csv"));
+            Assert.Equal("Error", Status(execTaskIDs[1]));
+            Assert.Contains("Error: Fetch file list failed:Key exchange negotiation failed.", Log(execTaskIDs[1]));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Renci.SshNet.Sftp;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using PrilaNor.BISuit.BizLogic.MarkHelper;
 
 namespace PrilaNor.BISuit.Utilities.SFTP
@@ -31,6 +32,13 @@ namespace PrilaNor.BISuit.Utilities.SFTP
         {
             sftp = new SftpClient(connSFTPCred.DataSourceName,
                 connSFTPCred.ServicePort, connSFTPCred.AccountName, connSFTPCred.AccountPwd);
+            //trust the server only with the host key that the known hosts file of the service account holds for it
+            string knownHost = connSFTPCred.ServicePort == 22 ? connSFTPCred.DataSourceName
+                : string.Format("[{0}]:{1}", connSFTPCred.DataSourceName, connSFTPCred.ServicePort);
+            string knownHostsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+            sftp.HostKeyReceived += (sender, e) => e.CanTrust = System.IO.File.Exists(knownHostsFile)
+                && System.IO.File.ReadAllLines(knownHostsFile).Select(line => line.Split(' ')).Any(item => item.Length > 2
+                    && item[0].Split(',').Contains(knownHost) && item[1] == e.HostKeyName && item[2] == Convert.ToBase64String(e.HostKey));
         }
 
         #endregion
@@ -101,15 +109,22 @@ namespace PrilaNor.BISuit.Utilities.SFTP
         /// <param name="dstFolderName">服务器目录</param>
         /// <param name="fileName">文件名</param>
         /// <param name="fileContentData">文件内容</param>
-        public void UploadFile(string dstFolderName, string fileName, byte[] fileContentData)
+        /// <param name="isOverwriteExistingFile">an existing file is kept (0 returned) unless this is set</param>
+        public int UploadFile(string dstFolderName, string fileName, byte[] fileContentData, bool isOverwriteExistingFile)
         {
             try
             {
                 using (MemoryStream uploadfileStream = new MemoryStream(fileContentData))
                 {
                     Connect();
-                    sftp.UploadFile(uploadfileStream, clsString.CombinePathWithSlash(dstFolderName, fileName));
+                    string remotePath = clsString.CombinePathWithSlash(dstFolderName, fileName);
+                    if (!isOverwriteExistingFile && sftp.Exists(remotePath))
+                    {
+                        return 0;
+                    }
+                    sftp.UploadFile(uploadfileStream, remotePath);
                 }
+                return 1;
             }
             catch (Exception ex)
             {
@@ -177,6 +192,10 @@ namespace PrilaNor.BISuit.Utilities.SFTP
             catch (Exception ex)
             {
                 throw new Exception(string.Format("SFTP文件删除失败，原因：{0}", ex.Message));
+            }
+            finally
+            {
+                Disconnect();
             }
         }
 
@@ -255,6 +274,10 @@ namespace PrilaNor.BISuit.Utilities.SFTP
             catch (Exception ex)
             {
                 throw new Exception(string.Format("SFTP文件移动失败，原因：{0}", ex.Message));
+            }
+            finally
+            {
+                Disconnect();
             }
         }
 

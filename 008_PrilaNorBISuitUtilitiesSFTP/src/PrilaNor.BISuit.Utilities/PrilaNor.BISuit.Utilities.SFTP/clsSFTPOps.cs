@@ -54,9 +54,8 @@ namespace PrilaNor.BISuit.Utilities.SFTP
             try
             {
                 CreateFolder(dstFolderName);
-                dstFolderName = clsString.CombinePathWithChar(_relativedSubFolderName, dstFolderName, '\\');
-                _objSFTP.UploadFile(dstFolderName, fileName, arrFileContent);
-                resultCode = 1;
+                dstFolderName = clsString.CombinePathWithSlash(_relativedSubFolderName, dstFolderName);
+                resultCode = _objSFTP.UploadFile(dstFolderName, fileName, arrFileContent, isOverwriteExistingFile);
             }
             catch (Exception ex)
             {
