@@ -22,7 +22,7 @@ namespace PrilaNor.BISuit.Utilities.Email
             sb.Append(objEmailHead.ToString());
             clsEmailTableBody objEmailBody = new clsEmailTableBody(PickupSegement(_mailTableContent, "tbody", 0,false),_tblData);
             sb.Append(objEmailBody.ToString());
-            clsEmailTableFood objEmailFood = new clsEmailTableFood(PickupSegement(_mailTableContent, "tfood", 0,false),_tblData);
+            clsEmailTableFood objEmailFood = new clsEmailTableFood(PickupSegement(_mailTableContent, "tfoot", 0,false),_tblData);
             sb.Append(objEmailFood.ToString());
             sb.Append(string.Format("</{0}>","table"));
             return sb.ToString();

@@ -24,6 +24,10 @@ namespace PrilaNor.BISuit.Utilities.Email
             bool hasID = false;
 
             string sRowTemplate = PickupSegement(_mailBodyContentScript, "tr", 0,true,out _iStart,out _iEnd);
+            if (_iStart < 0)
+            {
+                return _mailBodyContentScript;
+            }
             if (sRowTemplate.IndexOf("$ID$") > -1)
             {
                 hasID = true;
@@ -51,7 +55,11 @@ namespace PrilaNor.BISuit.Utilities.Email
                 string sTempRow = sRowTemplate;
                 foreach (typBaseicCellItem item in arCells)
                 {
-                    if (item.IsNumeric())
+                    if (drRaw[item.mFldName] == DBNull.Value)
+                    {
+                        sTempRow = sTempRow.Replace(item.mKeyID, string.Empty);
+                    }
+                    else if (item.IsNumeric())
                     {
                         item._dValue = Convert.ToDouble(drRaw[item.mFldName]);
                     }

@@ -131,7 +131,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                 //prepare email formational info
                 MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(sEmailFromAddress);
-                Regex reg = new Regex(@"^\s*([A-Za-z0-9_-]+(\.\w+)*@(\w+\.)+\w{2,5})\s*$");            // [新增:处理email为null的情况]
+                Regex reg = new Regex(@"^\s*([A-Za-z0-9_+-]+(\.[\w+-]+)*@([\w-]+\.)+\w{2,})\s*$");            // [新增:处理email为null的情况]
                 //添加电邮收件人
                 if (!string.IsNullOrWhiteSpace(sSendTo))
                 {
@@ -304,7 +304,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                     Hashtable hsEmbeddedImgs = arAttachments[i] as Hashtable;
                     string sImgFileName = clsArrayOpr.GetHashTableString(hsEmbeddedImgs, "ImgFileName");
                     byte[] bImgByteData = clsArrayOpr.GetHashTableByteArray(hsEmbeddedImgs, "ImgByteData");
-                    if (bodyContent.IndexOf(sImgFileName) > 0)
+                    if (!string.IsNullOrEmpty(sImgFileName) && bodyContent.IndexOf(sImgFileName) > -1)
                     {
                         LinkedResource resLogo = new LinkedResource(new System.IO.MemoryStream(bImgByteData));
                         string sID = string.Format("img_{0}".Replace("{0}", i.ToString()), new object[] { });
@@ -321,8 +321,8 @@ namespace PrilaNor.BISuit.Utilities.Email
                 }
                 AlternateView avPlain = AlternateView.CreateAlternateViewFromString("You must use an e-mail client that supports HTML message",
                                                                         null, "text/plain");
-                mail.AlternateViews.Add(avHtml);
                 mail.AlternateViews.Add(avPlain);
+                mail.AlternateViews.Add(avHtml);
             }
             #endregion
 

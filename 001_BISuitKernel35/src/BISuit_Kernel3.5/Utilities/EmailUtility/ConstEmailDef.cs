@@ -17,7 +17,7 @@ namespace PrilaNor.BISuit.Utilities.Email
 
         public const string Table = "table";
         public const string TableHead = "thead";
-        public const string TableFood = "tfood";
+        public const string TableFood = "tfoot";
         public const string TableBody = "tbody";
         public const string Table_Tr = "tr";
         public const string Table_Td = "td";

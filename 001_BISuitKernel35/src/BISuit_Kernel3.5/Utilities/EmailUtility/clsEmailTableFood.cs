@@ -27,6 +27,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                 if (!string.IsNullOrWhiteSpace(_foodRowScript) && flgFound)
                 {
                     builder.Append(_mailFoodContentScript.Substring(0, iPos));
+                    _mailFoodContentScript = _mailFoodContentScript.Substring(iPos);
                     flgFound = false;
                 }
 
@@ -58,6 +59,8 @@ namespace PrilaNor.BISuit.Utilities.Email
                     {
                         foreach (var item in tfItems)
                         {
+                            if (row[item.mFldName] == System.DBNull.Value)
+                                continue;
                             switch (item.mFunType)
                             {
                                 case ConstEmailDef.GT_AVG:
@@ -70,8 +73,9 @@ namespace PrilaNor.BISuit.Utilities.Email
                                 case ConstEmailDef.GT_MAX:
                                     if (item.IsNumeric())
                                     {
-                                        if (System.Convert.ToDouble(row[item.mFldName]) > item._dValue)
+                                        if (item._iCount == 0 || System.Convert.ToDouble(row[item.mFldName]) > item._dValue)
                                             item._dValue = System.Convert.ToDouble(row[item.mFldName]);
+                                        item._iCount++;
                                     }
                                     else
                                     {
@@ -162,7 +166,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                         typFoodFunCellItem item = new typFoodFunCellItem();
                         item.mStartPosition = iStartPos;
                         item.mEndPosition = iMarkEndPos + string.Format("</{0}>", funMark).Length;
-                        string rowContent = functionScript.Substring(iStartPos + 1, iEndPos - iStartPos - 1).Replace(funMark, string.Empty).Trim();
+                        string rowContent = functionScript.Substring(iStartPos + 1 + funMark.Length, iEndPos - iStartPos - 1 - funMark.Length).Trim();
                         if (!string.IsNullOrWhiteSpace(rowContent))
                         {
                             item.mFunType = funMark;
