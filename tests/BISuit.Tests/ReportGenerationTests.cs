@@ -34,11 +34,13 @@ namespace BISuit.Tests
                 "VALUES ({0}, {1}, 3, 'Chart', 'Chart', '[Pivot],[QtyPivot]', 'QtyChart', 'BarClustered', 'Qty by item', 500, 300)", NewID("SH"), taskID);
             string caseID = NewID("C");
             string execTaskID = NewCase(caseID, taskID)[0];
-            Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'Region', 'All')", caseID);
+            Exec("INSERT INTO EXEC_CaseParameter VALUES ({0}, 'Region', 'All'), ({0}, 'PreTable', {1})", caseID, NewID("pre_"));
+            Exec("UPDATE PKG_TaskConfigure SET PreScriptOnDst = {0} WHERE TaskID = {1}", "CREATE TABLE {@PreTable} (id INT)", taskID);
 
             Invoke("ReportGeneration", caseID, execTaskID, taskID);
 
             Assert.Equal("ReportGenerationSuccessful", Status(execTaskID));
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_NAME = (SELECT ParamValue FROM EXEC_CaseParameter WHERE ExecCaseID = {0} AND ParamName = 'PreTable')", caseID)));
             JObject results = JObject.Parse(Convert.ToString(Scalar("SELECT ExecResults FROM EXEC_Task WHERE ExecTaskID = {0}", execTaskID)));
             Assert.Equal("Sales All.xlsx", (string)results["FileName"]);
             string fileName = string.Empty;

@@ -117,6 +117,9 @@ namespace PrilaNor.BISuit.Utilities.Excel
                 // 3. 准备开始生成报表
                 //    首先执行预脚本，以清空过往产生的历史数据
                 dataSourceAccess = base.GetSpeicalDataSourceAccessOpr(dataSrcConnCred);
+                this._ObjExecProvider.ParseSQLScriptByCustomizedParameters(execCaseID,
+                                                                           strPreScript,
+                                                                           ref strPreScript);
 
                 if ((!string.IsNullOrWhiteSpace(strPreScript)))
                 {
@@ -132,9 +135,6 @@ namespace PrilaNor.BISuit.Utilities.Excel
                 }
 
                 // 4. 通过参数信息替换，设置报表和Sheet的名字
-                this._ObjExecProvider.ParseSQLScriptByCustomizedParameters(execCaseID,
-                                                                           strPreScript,
-                                                                           ref strPreScript);
                 this._ObjExecProvider.ParseSQLScriptByCustomizedParameters(execCaseID,
                                                                            strFinScript,
                                                                            ref strFinScript);
