@@ -144,15 +144,21 @@ namespace BISuit.Tests
         [Fact]
         public void CleanFlowExpiredFile_DropsTheWorkingDatabaseOfExpiredDoneCasesOnly()
         {
-            string[] dbNames = { NewID("wkr_old_"), NewID("wkr_young_") };
-            string[] caseIDs = new string[2];
-            for (int i = 0; i < 2; i++)
+            // the first case's database can't be dropped by its working account (SELECT only): that case stays, the others go on
+            string[] dbNames = { NewID("wkr_locked_"), NewID("wkr_old_"), NewID("wkr_young_") };
+            string[] caseIDs = { NewID("B"), NewID("C"), NewID("C") };
+            foreach (string host in new[] { "localhost", "127.0.0.1" })
+            {
+                Exec("CREATE USER IF NOT EXISTS 'bisuit_ro'@'" + host + "' IDENTIFIED BY 'ro'");
+                Exec("GRANT SELECT ON `" + dbNames[0] + "`.* TO 'bisuit_ro'@'" + host + "'");
+            }
+            Exec("INSERT IGNORE INTO COMM_DataSource VALUES ('DS_MARIADB_RO', '127.0.0.1', 'MariaDB', 3306, 'bisuit_ro', 'ro')");
+            for (int i = 0; i < 3; i++)
             {
                 Exec("CREATE DATABASE `" + dbNames[i] + "`");
-                Exec("INSERT INTO COMM_Database (DatabaseID, DataSourceID, DatabaseName) VALUES ({0}, 'DS_MARIADB', {0})", dbNames[i]);
-                caseIDs[i] = NewID("C");
+                Exec("INSERT INTO COMM_Database (DatabaseID, DataSourceID, DatabaseName) VALUES ({0}, {1}, {0})", dbNames[i], i == 0 ? "DS_MARIADB_RO" : "DS_MARIADB");
                 Exec("INSERT INTO EXEC_Execution (ExecCaseID, CaseStatus, ExecOnDatabaseID, IsDeleteAfterCompleted, LastUpdateTime) VALUES ({0}, 'Done', {1}, 1, NOW() - INTERVAL {2} DAY)",
-                    caseIDs[i], dbNames[i], i == 0 ? 10 : 1);
+                    caseIDs[i], dbNames[i], i < 2 ? 10 : 1);
             }
             string caseID = NewID("C");
             string taskID = NewTask("CleanFlowExpiredFile");
@@ -163,12 +169,20 @@ namespace BISuit.Tests
 
             Assert.Equal("Done", Status(execTaskID));
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM SVC_OpsLog WHERE ExecTaskID = {0} AND ActionName = 'SYS_CaseClean' AND LogStatus = 'Done'", execTaskID)));
-            Assert.Null(Scalar("SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = {0}", dbNames[0]));
-            Assert.NotNull(Scalar("SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = {0}", dbNames[1]));
-            Assert.Equal(new[] { 1, 0 }, caseIDs.Select(c => Convert.ToInt32(Scalar("SELECT IsDeleted FROM EXEC_Execution WHERE ExecCaseID = {0}", c))).ToArray());
-            Assert.Equal(new[] { 1, 0 }, dbNames.Select(d => Convert.ToInt32(Scalar("SELECT IsDeleted FROM COMM_Database WHERE DatabaseID = {0}", d))).ToArray());
-            Exec("DROP DATABASE `" + dbNames[1] + "`");
-            Exec("UPDATE EXEC_Execution SET IsDeleted = 1 WHERE ExecCaseID = {0}", caseIDs[1]);
+            Assert.Null(Scalar("SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = {0}", dbNames[1]));
+            Assert.NotNull(Scalar("SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = {0}", dbNames[2]));
+            Assert.Equal(new[] { 0, 1, 0 }, caseIDs.Select(c => Convert.ToInt32(Scalar("SELECT IsDeleted FROM EXEC_Execution WHERE ExecCaseID = {0}", c))).ToArray());
+            Assert.Equal(new[] { 0, 1, 0 }, dbNames.Select(d => Convert.ToInt32(Scalar("SELECT IsDeleted FROM COMM_Database WHERE DatabaseID = {0}", d))).ToArray());
+            Exec("DROP DATABASE `" + dbNames[0] + "`");
+            Exec("DROP DATABASE `" + dbNames[2] + "`");
+
+            // a case whose working server has no credential: the clean fails
+            Exec("UPDATE COMM_Database SET DataSourceID = 'DS_MISSING' WHERE DatabaseID = {0}", dbNames[0]);
+            execTaskID = NewCase(caseID = NewID("C"), taskID)[0];
+            Invoke("CleanFlowExpiredFile", caseID, execTaskID, taskID);
+            Assert.Equal("Error", Status(execTaskID));
+            Assert.Contains("Error: Can't found the credential info for Working Server:", Log(execTaskID));
+            Exec("UPDATE EXEC_Execution SET IsDeleted = 1 WHERE ExecCaseID IN ({0}, {1})", caseIDs[0], caseIDs[2]);
         }
 
         [Fact]

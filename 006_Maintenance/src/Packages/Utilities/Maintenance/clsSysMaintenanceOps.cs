@@ -107,6 +107,7 @@ namespace PrilaNor.BISuit.Utilities.Maintenance
                         }
 
                         dtEXECExecutionVw objExecution = new dtBaseOpr(new dtEXECExecutionVw(new typLoginUserInfo()), _CurDataProvider).SearchByID(strExecCaseID) as dtEXECExecutionVw;
+                        blnResult = true;
 
                         if (string.Equals(objExecution.mCaseStatus, enuTaskStatusCategory.Done.ToString()) == false)
                         {
@@ -159,17 +160,18 @@ namespace PrilaNor.BISuit.Utilities.Maintenance
                             clsUpdateQ.mUpdateSet.AddItem(dtCOMMDatabase.enuDBColumns.SYS_UpdatedTime.ToString(), clsDateTimeOpr.GetFullDateTime());
                             clsUpdateQ.mWhereSet.AddItem(dtCOMMDatabase.enuDBColumns.DatabaseID.ToString(), objExecution.mExecOnDatabaseID);
                             objOpr.Update(clsUpdateQ);
+
+                            iDropCount = iDropCount + 1;
                         }
 
                         #endregion
-
-                        iDropCount = iDropCount + 1;
                     }
                 }
                 catch (Exception ex)
                 {
                     blnResult = false;
                     strResult = ex.Message;
+                    throw new clsException("LogicDeleteExecutionCase", strExecCaseID, ex);
                 }
             }
 
