@@ -114,7 +114,7 @@ namespace BISuit.Tests
         }
 
         [Fact]
-        public void DispatchToWx_InvalidMessageTypeOrNoRecipients_Fails()
+        public void DispatchToWx_InvalidMessageTypeNoRecipientsOrARefusedSend_Fails()
         {
             string taskID = NewMessageTask(NewID("WX"), "fax", "u1", 0, null, "x");
             string caseID = NewID("C");
@@ -127,6 +127,13 @@ namespace BISuit.Tests
             execTaskID = NewCase(caseID, taskID)[0];
             Invoke("SendMsgToWeiXin", caseID, execTaskID, taskID);
             Assert.Contains("TASK_FAIL_DONE: toObjectIDs is empty", Log(execTaskID));
+            Assert.Equal("TASK_FAIL_DONE", Status(execTaskID));
+
+            taskID = NewMessageTask(NewID("WX"), "text", "refused", 0, null, "x");
+            caseID = NewID("C");
+            execTaskID = NewCase(caseID, taskID)[0];
+            Invoke("SendMsgToWeiXin", caseID, execTaskID, taskID);
+            Assert.Contains("TASK_FAIL_DONE: [81013] user & party & tag all invalid", Log(execTaskID));
             Assert.Equal("TASK_FAIL_DONE", Status(execTaskID));
         }
     }

@@ -356,7 +356,11 @@ namespace PrilaNor.BISuit.Utilities.WeChat
                 }
                 else
                 {
-                    _objWXOpr.SendMessage(_objMsg);
+                    string _sendResult = _objWXOpr.SendMessage(_objMsg);
+                    if (!string.IsNullOrWhiteSpace(_sendResult))
+                    {
+                        throw new clsException("SendMsg", string.Empty, _sendResult);
+                    }
                     _dataCount++;
                 }
             }

@@ -74,6 +74,7 @@ namespace PrilaNor.BISuit.Utilities.WeChat
             if (!objAccessToken.IsAvailable())
             {
                 objAccessToken.ReNewToken();
+                Update_AccessToken(objAccessToken, mWXAppID);
             }
 
             string strResult = new clsRestHelper(mWXAppServiceInvokeURL.Replace(CONST_AccessToken, objAccessToken.mACCESS_TOKEN), enuHttpVerb.POST, enuHttpContentType.JSON)
