@@ -185,10 +185,16 @@ namespace PrilaNor.BISuit.Utilities.ShareFolder
             int ret = 0;
             using(clsSecurityManagerExt secureMgr=new clsSecurityManagerExt(_curConnCred))
             {
+                secureMgr.BeginImpersonate();
+
                 if(!string.IsNullOrWhiteSpace(dstFolderName) && !Directory.Exists(dstFolderName))
                     Directory.CreateDirectory(dstFolderName);
 
-                File.WriteAllBytes(clsString.CombinePathWithChar(dstFolderName, fileName, '\\'), arrFileContent);
+                string fullFileName = clsString.CombinePathWithChar(dstFolderName, fileName, '\\');
+                if (!isOverwriteExistingFile && File.Exists(fullFileName))
+                    return ret;
+
+                File.WriteAllBytes(fullFileName, arrFileContent);
                 ret = 1;
             }
             return ret;
