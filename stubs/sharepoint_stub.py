@@ -49,17 +49,18 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(200, {"d": {"results": items}})
         m = re.match(r"^GetFolderByServerRelativeUrl\('(.*)'\)/Files/add\(url='(.*)',overwrite=(true|false)\)$", api)
         if method == "POST" and m:
-            folder, target = local(m.group(1)), local(m.group(1).rstrip("/") + "/" + m.group(2))
+            name = m.group(2).replace("''", "'")
+            folder, target = local(m.group(1)), local(m.group(1).rstrip("/") + "/" + name)
             if not os.path.isdir(folder):
                 return self.error(404, "File Not Found.")
             if os.path.exists(target) and m.group(3) == "false":
-                return self.error(400, "A file with the name %s already exists." % m.group(2))
+                return self.error(400, "A file with the name %s already exists." % name)
             with open(target, "wb") as f:
                 f.write(body)
-            return self.reply(200, {"d": {"Name": m.group(2), "ServerRelativeUrl": m.group(1).rstrip("/") + "/" + m.group(2)}})
+            return self.reply(200, {"d": {"Name": name, "ServerRelativeUrl": m.group(1).rstrip("/") + "/" + name}})
         m = re.match(r"^GetFileByServerRelativeUrl\('(.*)'\)/\$value$", api)
         if method == "GET" and m:
-            path = local(m.group(1))
+            path = local(m.group(1).replace("''", "'"))
             if not os.path.isfile(path):
                 return self.error(404, "File Not Found.")
             with open(path, "rb") as f:

@@ -110,6 +110,8 @@ CREATE TABLE IF NOT EXISTS EXEC_Task (
   IsInvoked TINYINT NOT NULL DEFAULT 0,
   IsSkipped TINYINT NOT NULL DEFAULT 0,
   ExecMessage TEXT NULL,
+  ExecNode VARCHAR(200) NULL,
+  ExecDetail TEXT NULL,
   ExecResults TEXT NULL,
   ProcessedCount INT NULL,
   LastUpdateTime DATETIME NULL

@@ -41,6 +41,7 @@ namespace BISuit.Tests
             Directory.CreateDirectory(SftpHome + src + "/sub");
             File.WriteAllText(SftpHome + src + "/a.csv", "a");
             File.WriteAllText(SftpHome + src + "/b.txt", "b");
+            File.WriteAllText(SftpHome + src + "/it's #1 100%.csv", "q");
             File.WriteAllText(SftpHome + src + "/sub/c.csv", "c");
             File.WriteAllText(SftpHome + src + "/locked.csv", "locked");
             System.Diagnostics.Process.Start("chmod", "600 " + SftpHome + src + "/locked.csv").WaitForExit();
@@ -76,11 +77,11 @@ namespace BISuit.Tests
             Assert.False(File.Exists(SftpHome + toSftp + "/b.txt"));
             Assert.Contains("Error: Failed to read the file content:Permission denied", Log(execTaskIDs[1]));
             Assert.Contains("Success: File copy completed", Log(execTaskIDs[1]));
-            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM SVC_OpsLog WHERE ExecTaskID = {0} AND LogMessage = 'File copy completed'", execTaskIDs[1])));
+            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM SVC_OpsLog WHERE ExecTaskID = {0} AND LogMessage = 'File copy completed'", execTaskIDs[1])));
             Assert.Equal("old", File.ReadAllText(SharePointLibrary + toSharePoint + "/a.csv"));
             Assert.Equal("c", File.ReadAllText(SharePointLibrary + toSharePoint + "/sub/c.csv"));
             Assert.Contains("Completed: 1 files copied from " + src + "/sub", Log(execTaskIDs[2]));
-            Assert.Equal(new[] { "old", "c" }, new[] { "/a.csv", "/sub/c.csv" }.Select(f => File.ReadAllText(SftpHome + back + f)).ToArray());
+            Assert.Equal(new[] { "old", "c", "q" }, new[] { "/a.csv", "/sub/c.csv", "/it's #1 100%.csv" }.Select(f => File.ReadAllText(SftpHome + back + f)).ToArray());
             foreach (string dstFolder in new[] { SftpHome + reports, SharePointLibrary + reports })
             {
                 Assert.True(File.Exists(dstFolder + "/Sales All.xlsx"));

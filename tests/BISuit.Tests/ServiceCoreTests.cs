@@ -198,6 +198,16 @@ namespace BISuit.Tests
             query.mUpdateSet.AddItem("IsDeleted", 1D);
             query.mUpdateSet.AddItem("DeletedByID", null);
             Assert.Equal("UPDATE `EXEC_Task` SET `IsDeleted` = 1, `DeletedByID` = NULL WHERE `TaskStatus` = 'it''s' AND `LastUpdateTime` < '2026-01-01'", query.ToString(enuQueryOperate.Update));
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal("'2026-01-02 13:04:05'", clsQuery.ToSQLValue(new DateTime(2026, 1, 2, 13, 4, 5)));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

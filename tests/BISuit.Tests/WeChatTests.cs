@@ -71,11 +71,11 @@ namespace BISuit.Tests
             Assert.Equal(3, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM EXEC_Task WHERE ExecTaskID = {0}", execTaskID)));
 
             marker = NewID("single");
-            string singleTask = NewMessageTask(NewID("WX"), "text", "{{Acc}}", 0, script, marker + " {{Item}}");
+            string singleTask = NewMessageTask(NewID("WX"), "text", "{{Acc}}", 0, script, marker + " {{Item}}{{ Item }}");
             caseID = NewID("C");
             execTaskID = NewCase(caseID, singleTask)[0];
             Invoke("SendMsgToWeiXin", caseID, execTaskID, singleTask);
-            Assert.Equal(new[] { "a1:" + marker + " x", "a2:" + marker + " y", "a3:" + marker + " z", "a5:" + marker + " v" },
+            Assert.Equal(new[] { "a1:" + marker + " xx", "a2:" + marker + " yy", "a3:" + marker + " zz", "a5:" + marker + " vv" },
                 Messages(marker).Select(m => m["touser"] + ":" + m["text"]["content"]).ToArray());
             Assert.Equal(4, Convert.ToInt32(Scalar("SELECT ProcessedCount FROM EXEC_Task WHERE ExecTaskID = {0}", execTaskID)));
         }

@@ -17,8 +17,11 @@ namespace PrilaNor.BISuit.DataAccess
 
         public string GetConnectionString()
         {
-            return string.Format("Server={0};Port={1};Database={2};User ID={3};Password={4};AllowUserVariables=true",
-                DataSourceName, ServicePort > 0 ? ServicePort : 3306, DatabaseName, AccountName, AccountPwd);
+            return new MySqlConnector.MySqlConnectionStringBuilder
+            {
+                Server = DataSourceName, Port = (uint)(ServicePort > 0 ? ServicePort : 3306), Database = DatabaseName,
+                UserID = AccountName, Password = AccountPwd, AllowUserVariables = true
+            }.ConnectionString;
         }
     }
 }

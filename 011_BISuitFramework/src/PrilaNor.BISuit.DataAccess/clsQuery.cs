@@ -41,7 +41,7 @@ namespace PrilaNor.BISuit.DataAccess
             if (value == null || value == DBNull.Value) return "NULL";
             if (value is bool) return (bool)value ? "1" : "0";
             if (value is byte[]) return ((byte[])value).Length == 0 ? "''" : "0x" + BitConverter.ToString((byte[])value).Replace("-", string.Empty);
-            if (value is DateTime) return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss") + "'";
+            if (value is DateTime) return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
             if (value is int || value is long || value is double || value is decimal || value is float)
                 return Convert.ToString(value, CultureInfo.InvariantCulture);
             return "'" + Convert.ToString(value).Replace("\\", "\\\\").Replace("'", "''") + "'";

@@ -34,13 +34,13 @@ namespace PrilaNor.BISuit.Utilities.SharePoint
             {
                 return 0;
             }
-            MakeRequest(string.Format("GetFolderByServerRelativeUrl('{0}')/Files/add(url='{1}',overwrite=true)", folderURL, fileName), "POST", arrFileContent);
+            MakeRequest(string.Format("GetFolderByServerRelativeUrl('{0}')/Files/add(url='{1}',overwrite=true)", folderURL, EscapeFileName(fileName)), "POST", arrFileContent);
             return 1;
         }
 
         public override byte[] DownloadFile(string sourceFolderName, string fileName)
         {
-            return MakeRequest(string.Format("GetFileByServerRelativeUrl('{0}')/$value", clsString.CombinePathWithSlash(sourceFolderName, fileName)), "GET", null);
+            return MakeRequest(string.Format("GetFileByServerRelativeUrl('{0}')/$value", clsString.CombinePathWithSlash(sourceFolderName, EscapeFileName(fileName))), "GET", null);
         }
 
         public override List<clsFolderInfo> GetFileList(string relativedDstFolder, string fileNameFilter, bool includingSubFolder)
@@ -72,6 +72,14 @@ namespace PrilaNor.BISuit.Utilities.SharePoint
         }
 
         #region REST Helper
+        /// <summary>
+        /// A file name inside a quoted REST parameter: its quotes doubled, then escaped for the URL
+        /// </summary>
+        private static string EscapeFileName(string fileName)
+        {
+            return Uri.EscapeDataString(fileName.Replace("'", "''"));
+        }
+
         private string GetServerRelativeURL(string relativedPath)
         {
             return clsString.CombinePathWithSlash(clsString.CombinePathWithSlash(_rootFolderName, _relativedSubFolderName), clsString.StdPathWithSplitChar(relativedPath, "/")).TrimEnd('/');

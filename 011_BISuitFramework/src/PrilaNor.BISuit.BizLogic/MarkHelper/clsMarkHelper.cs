@@ -65,7 +65,7 @@ namespace PrilaNor.BISuit.BizLogic.MarkHelper
 
         public static string FillFieldPlaceHolders(string content, DataRow row)
         {
-            foreach (clsFieldPlaceHolder field in PickUpFieldPlacerList(content, true))
+            foreach (clsFieldPlaceHolder field in PickUpFieldPlacerList(content, false))
             {
                 content = content.Replace(field.mPlaceHolder, PickUpFiledValue(field.mFieldName, row));
             }

@@ -93,12 +93,16 @@ namespace PrilaNor.BISuit.BizLogic.ServiceManagement
 
         public void Update_ExecTask_Status(string execTaskID, enuTaskStatusCategory taskStatus, bool isInvoked, string execNode, string execMessage, string execDetail, string execResults)
         {
-            UpdateExecTask(execTaskID, taskStatus, execMessage, 0, execResults);
+            clsQuery objQuery = new dtEXECTask(new typLoginUserInfo()).GetQuerySet();
+            objQuery.mUpdateSet.AddItem("IsInvoked", isInvoked);
+            objQuery.mUpdateSet.AddItem("ExecNode", execNode);
+            objQuery.mUpdateSet.AddItem("ExecDetail", execDetail);
+            UpdateExecTask(execTaskID, taskStatus, execMessage, 0, execResults, objQuery);
         }
 
-        private void UpdateExecTask(string execTaskID, enuTaskStatusCategory taskStatus, string execMessage, int processedCount, string execResults)
+        private void UpdateExecTask(string execTaskID, enuTaskStatusCategory taskStatus, string execMessage, int processedCount, string execResults, clsQuery objQuery = null)
         {
-            clsQuery objQuery = new dtEXECTask(new typLoginUserInfo()).GetQuerySet();
+            objQuery = objQuery ?? new dtEXECTask(new typLoginUserInfo()).GetQuerySet();
             objQuery.mUpdateSet.AddItem("TaskStatus", taskStatus.ToString());
             objQuery.mUpdateSet.AddItem("ExecMessage", execMessage);
             objQuery.mUpdateSet.AddItem("ProcessedCount", processedCount);

@@ -45,7 +45,7 @@ namespace PrilaNor.BISuit.Utilities.Maintenance
                     clsSearchQ.mWhereSet.AddItem(dtEXECExecution.enuDBColumns.IsDeleteAfterCompleted.ToString(), 1);
                     clsSearchQ.mWhereSet.AddItem(dtEXECExecution.enuDBColumns.IsDeleted.ToString(), 0);
                     clsSearchQ.mWhereSet.AddItem(dtEXECExecution.enuDBColumns.CaseStatus.ToString(), enuTaskStatusCategory.Done.ToString());
-                    clsSearchQ.mWhereSet.AddItem(dtEXECExecution.enuDBColumns.LastUpdateTime.ToString(), enuSQLCompare.LessThan, DateTime.Now.AddDays(iKeepDays* (-1)).ToString("yyyy-MM-dd"));
+                    clsSearchQ.mWhereSet.AddItem(dtEXECExecution.enuDBColumns.LastUpdateTime.ToString(), enuSQLCompare.LessThan, DateTime.Now.AddDays(iKeepDays* (-1)).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 
                     arrlist = objExec.SearchIntoArrayList(clsSearchQ);
                     iDropCount = LogicDeleteExecutionCase(arrlist);

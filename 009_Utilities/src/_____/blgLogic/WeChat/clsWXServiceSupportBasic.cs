@@ -112,7 +112,7 @@ namespace PrilaNor.BISuit.Utilities.WeChat
             dtBaseOpr objOpr = new dtBaseOpr(new dtCOMMDatabase(new typLoginUserInfo()), _CurDataProvider);
             clsQuery objQuery = objOpr.mCurDataInfo.GetQuerySet();
             objQuery.mUpdateSet.AddItem("WX_ServiceToken", token.mACCESS_TOKEN);
-            objQuery.mUpdateSet.AddItem("WX_LastInvokeDateTime", token.mLastRenewTime.ToString("yyyy-MM-dd HH:mm:ss"));
+            objQuery.mUpdateSet.AddItem("WX_LastInvokeDateTime", token.mLastRenewTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             objQuery.mUpdateSet.AddItem("WX_Expires_In", token.mExpire_In);
             objQuery.mWhereSet.AddItem("DatabaseID", wxAppID);
 
