@@ -87,7 +87,7 @@ namespace PrilaNor.BISuit.Utilities.Logic
             finally
             {
                 // 保证最终更新到任务表
-                if (!tmpIsJumpOtherTask)
+                if (!tmpIsJumpOtherTask || !tmpIsSuccessCompleted)
                 {
                     Update_ExecTask_Status(execTaskID, tmpIsSuccessCompleted ? enuTaskStatusCategory.Completed_Success : enuTaskStatusCategory.Completed_Fail, tmpExecMessage);
                 }

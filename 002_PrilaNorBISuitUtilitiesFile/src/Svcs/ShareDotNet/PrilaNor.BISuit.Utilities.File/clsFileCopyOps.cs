@@ -306,7 +306,8 @@ namespace PrilaNor.BISuit.Utilities.File
             catch (WebException eWeb)
             {
                 isSucceed = false;
-                string message = dstFileAccess.GetWebExceptionErrMsg(eWeb);
+                string message = dstFileAccess == null ? string.Empty : dstFileAccess.GetWebExceptionErrMsg(eWeb);
+                errMsg = message = string.IsNullOrEmpty(message) ? eWeb.Message : message;
                 //ActiveTask error
                 Record_SvcOpsLog(enuServiceCategory.ActiveTask.ToString(), taskCategory
                         , execCaseID, execTaskID, designTaskID, taskName, funcName, string.Empty

@@ -95,11 +95,10 @@ namespace PrilaNor.BISuit.FileAccess
             Stream resStream = webResponse == null ? null : webResponse.GetResponseStream();
             if (resStream != null)
             {
-                StreamReader sr_1 = new StreamReader(resStream, Encoding.UTF8);
-
-                errMsg = JObject.Parse(sr_1.ReadToEnd())["error"]["message"]["value"].ToString();
-                sr_1.Close();
-                resStream.Close();
+                using (StreamReader sr_1 = new StreamReader(resStream, Encoding.UTF8))
+                {
+                    errMsg = JObject.Parse(sr_1.ReadToEnd())["error"]["message"]["value"].ToString();
+                }
             }
 
             return errMsg;
