@@ -8,7 +8,11 @@ if ! dpkg -s $PKGS >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q $PKGS
 fi
-# built before the node starts: a rebuild under a running node would reload its application
+# built before the node starts: a rebuild under a running node would reload its application, so a running one is ended
+NODE=/tmp/bisuit-peers/fastcgi.pid
+if [ -s $NODE ] && kill "$(cat $NODE)" 2>/dev/null; then
+  while kill -0 "$(cat $NODE)" 2>/dev/null; do sleep 1; done
+fi
 dotnet build "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" -v q -nologo
 "$ROOT/run/start.sh"
 dotnet test "$ROOT/tests/BISuit.Tests/BISuit.Tests.csproj" --no-build --logger "console;verbosity=normal" 2>&1 | tee /tmp/bisuit-test.log
