@@ -116,25 +116,25 @@ namespace BISuit.Tests
         [Fact]
         public void DispatchToWx_InvalidMessageTypeNoRecipientsOrARefusedSend_Fails()
         {
-            string taskID = NewMessageTask(NewID("WX"), "fax", "u1", 0, null, "x");
-            string caseID = NewID("C");
-            string execTaskID = NewCase(caseID, taskID)[0];
-            Invoke("SendMsgToWeiXin", caseID, execTaskID, taskID);
-            Assert.Contains("TASK_FAIL_DONE: Invalid message type", Log(execTaskID));
+            // a text or other message with these recipients, sent in a case of its own; returns its exec task
+            string Dispatch(string msgType, string toObjectIDs)
+            {
+                string taskID = NewMessageTask(NewID("WX"), msgType, toObjectIDs, 0, null, "x");
+                string caseID = NewID("C");
+                string execTaskID = NewCase(caseID, taskID)[0];
+                Invoke("SendMsgToWeiXin", caseID, execTaskID, taskID);
+                return execTaskID;
+            }
 
-            taskID = NewMessageTask(NewID("WX"), "text", "", 0, null, "x");
-            caseID = NewID("C");
-            execTaskID = NewCase(caseID, taskID)[0];
-            Invoke("SendMsgToWeiXin", caseID, execTaskID, taskID);
-            Assert.Contains("TASK_FAIL_DONE: toObjectIDs is empty", Log(execTaskID));
-            Assert.Equal("TASK_FAIL_DONE", Status(execTaskID));
+            Assert.Contains("TASK_FAIL_DONE: Invalid message type", Log(Dispatch("fax", "u1")));
 
-            taskID = NewMessageTask(NewID("WX"), "text", "refused", 0, null, "x");
-            caseID = NewID("C");
-            execTaskID = NewCase(caseID, taskID)[0];
-            Invoke("SendMsgToWeiXin", caseID, execTaskID, taskID);
-            Assert.Contains("TASK_FAIL_DONE: [81013] user & party & tag all invalid", Log(execTaskID));
-            Assert.Equal("TASK_FAIL_DONE", Status(execTaskID));
+            string execTaskIDNoRecipients = Dispatch("text", "");
+            Assert.Contains("TASK_FAIL_DONE: toObjectIDs is empty", Log(execTaskIDNoRecipients));
+            Assert.Equal("TASK_FAIL_DONE", Status(execTaskIDNoRecipients));
+
+            string execTaskIDRefused = Dispatch("text", "refused");
+            Assert.Contains("TASK_FAIL_DONE: [81013] user & party & tag all invalid", Log(execTaskIDRefused));
+            Assert.Equal("TASK_FAIL_DONE", Status(execTaskIDRefused));
         }
     }
 }
