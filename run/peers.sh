@@ -12,7 +12,7 @@ if ! mysqladmin ping >/dev/null 2>&1; then
   for i in $(seq 1 60); do mysqladmin ping >/dev/null 2>&1 && break; sleep 1; done
 fi
 mysql -e "CREATE DATABASE IF NOT EXISTS bisuit"
-mysql bisuit < "$ROOT/011_BISuitFramework/sql/BISuitPlatform.sql"
+mysql bisuit < "$ROOT/sql/BISuitPlatform.sql"
 for host in localhost 127.0.0.1; do
   mysql -e "CREATE USER IF NOT EXISTS 'bisuit'@'$host' IDENTIFIED BY 'bisuit'; GRANT ALL PRIVILEGES ON *.* TO 'bisuit'@'$host' WITH GRANT OPTION;"
 done

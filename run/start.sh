@@ -3,7 +3,7 @@
 # Open http://127.0.0.1:8080/Default.aspx to register the services; the WCF endpoint is /ServiceAdapter.svc.
 set -e
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
-WEB="$ROOT/003_BISuitServiceServiceHosting/src/PrilaNor.BISuiteServices.Slave/BISuit.Service.ServiceHosting"
+WEB="$ROOT/src/PrilaNor.BISuit.Slave"
 STATE=/tmp/bisuit-peers; mkdir -p $STATE
 "$ROOT/run/peers.sh"
 dotnet build "$WEB/BISuit.Service.ServiceHosting.csproj" -v q -nologo

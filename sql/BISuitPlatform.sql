@@ -1,5 +1,5 @@
 -- BISuit platform database: the tables and views the dt* classes name (dtEXECTaskListVw -> EXEC_TaskListVw)
--- and the columns the code reads. Loaded by .ci/run and stubs/start.sh into the database of Web.config.
+-- and the columns the code reads. Loaded by run/peers.sh into the database of Web.config.
 
 CREATE TABLE IF NOT EXISTS COMM_DataSource (
   DataSourceID VARCHAR(50) PRIMARY KEY,
