@@ -24,11 +24,11 @@ namespace PrilaNor.BISuit.Utilities.Email
                 int iStartIndex = 0;
                 int iMarkFldEnd = 0;
                 int iEndIndex = 0;
-                iStartIndex = contentScript.IndexOf(string.Format("<{0}",segementMark),startPosition);
+                iStartIndex = contentScript.IndexOf(string.Format(ConstEmailDef.Node_Pre, segementMark),startPosition);
                 if (iStartIndex > -1)
                 {
-                    iMarkFldEnd = contentScript.IndexOf(">", iStartIndex);
-                    iEndIndex = contentScript.IndexOf(string.Format("</{0}>",segementMark), iStartIndex);
+                    iMarkFldEnd = contentScript.IndexOf(ConstEmailDef.Mark_Right, iStartIndex);
+                    iEndIndex = contentScript.IndexOf(string.Format(ConstEmailDef.Node_Finl, segementMark), iStartIndex);
 
                     if (iStartIndex > -1 && iMarkFldEnd > iStartIndex && iEndIndex > iMarkFldEnd)
                     {
@@ -42,7 +42,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                         else
                         {
                             iContentStart = iStartIndex;
-                            iContentEnd = iEndIndex + string.Format("</{0}>", segementMark).Length - 1;
+                            iContentEnd = iEndIndex + string.Format(ConstEmailDef.Node_Finl, segementMark).Length - 1;
                         }
                         sSegemntContent = contentScript.Substring(iContentStart, iContentEnd - iContentStart + 1);
                         iSegStart = iContentStart;
@@ -57,7 +57,7 @@ namespace PrilaNor.BISuit.Utilities.Email
             }
 
             //if segementMark = mailBody, will go to parse data rows tables
-            if (segementMark.Equals("mailBody", StringComparison.CurrentCultureIgnoreCase))
+            if (segementMark.Equals(ConstEmailDef.Body, StringComparison.CurrentCultureIgnoreCase))
             {
                 sSegemntContent = ParseContentByData(sSegemntContent);
             }

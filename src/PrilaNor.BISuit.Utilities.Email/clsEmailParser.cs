@@ -17,29 +17,29 @@ namespace PrilaNor.BISuit.Utilities.Email
 
         public string mSubject()
         {
-            return PickupSegement(_mailTemplateContent, "subject", 0,false);
+            return PickupSegement(_mailTemplateContent, ConstEmailDef.Subject, 0,false);
         }
 
         public string mFrom()
         {
-            return PickupSegement(_mailTemplateContent, "mailFrom", 0, false);
+            return PickupSegement(_mailTemplateContent, ConstEmailDef.From, 0, false);
         }
 
         public string mTo()
         {
-            return PickupSegement(_mailTemplateContent, "mailTo", 0, false);
+            return PickupSegement(_mailTemplateContent, ConstEmailDef.To, 0, false);
         }
         public string mCc()
         {
-            return PickupSegement(_mailTemplateContent, "mailCC", 0, false);
+            return PickupSegement(_mailTemplateContent, ConstEmailDef.Cc, 0, false);
         }
         public string mBcc()
         {
-            return PickupSegement(_mailTemplateContent, "mailBCC", 0, false);
+            return PickupSegement(_mailTemplateContent, ConstEmailDef.Bcc, 0, false);
         }
         public string mPriority()
         {
-            return PickupSegement(_mailTemplateContent, "priority", 0, false);
+            return PickupSegement(_mailTemplateContent, ConstEmailDef.Priority, 0, false);
         }
 
         public override string ToString()
@@ -47,13 +47,13 @@ namespace PrilaNor.BISuit.Utilities.Email
             string sMailBodyContent = string.Empty;
             if (!string.IsNullOrWhiteSpace(_mailTemplateContent))
             {
-                if (_mailTemplateContent.IndexOf("mailBody") == -1)
+                if (_mailTemplateContent.IndexOf(ConstEmailDef.Body) == -1)
                 {
-                    _mailTemplateContent = string.Format("<{0}>","mailBody") + _mailTemplateContent + string.Format("</{0}>","mailBody");
+                    _mailTemplateContent = string.Format("<{0}>", ConstEmailDef.Body) + _mailTemplateContent + string.Format(ConstEmailDef.Node_Finl, ConstEmailDef.Body);
                 }
                 int iStart = 0;
                 int iEnd = 0;
-                sMailBodyContent = PickupSegement(_mailTemplateContent, "mailBody", 0,false,out iStart,out iEnd);
+                sMailBodyContent = PickupSegement(_mailTemplateContent, ConstEmailDef.Body, 0,false,out iStart,out iEnd);
             }
             return sMailBodyContent;
         }
@@ -70,7 +70,7 @@ namespace PrilaNor.BISuit.Utilities.Email
 
             do
             {
-                string sTableContent = PickupSegement(sMailBodyContent, "table", 0, true,out iStart,out iEnd);
+                string sTableContent = PickupSegement(sMailBodyContent, ConstEmailDef.Table, 0, true,out iStart,out iEnd);
                 if (!string.IsNullOrWhiteSpace(sTableContent))
                 {
                     sb.Append(sMailBodyContent, 0, iStart);

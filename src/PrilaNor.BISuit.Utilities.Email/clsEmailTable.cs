@@ -17,14 +17,14 @@ namespace PrilaNor.BISuit.Utilities.Email
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(string.Format("<{0}>","table"));
-            clsEmailTableHead objEmailHead = new clsEmailTableHead(PickupSegement(_mailTableContent, "thead", 0,false),_tblData);
+            sb.Append(string.Format("<{0}>", ConstEmailDef.Table));
+            clsEmailTableHead objEmailHead = new clsEmailTableHead(PickupSegement(_mailTableContent, ConstEmailDef.TableHead, 0,false),_tblData);
             sb.Append(objEmailHead.ToString());
-            clsEmailTableBody objEmailBody = new clsEmailTableBody(PickupSegement(_mailTableContent, "tbody", 0,false),_tblData);
+            clsEmailTableBody objEmailBody = new clsEmailTableBody(PickupSegement(_mailTableContent, ConstEmailDef.TableBody, 0,false),_tblData);
             sb.Append(objEmailBody.ToString());
-            clsEmailTableFood objEmailFood = new clsEmailTableFood(PickupSegement(_mailTableContent, "tfoot", 0,false),_tblData);
+            clsEmailTableFood objEmailFood = new clsEmailTableFood(PickupSegement(_mailTableContent, ConstEmailDef.TableFood, 0,false),_tblData);
             sb.Append(objEmailFood.ToString());
-            sb.Append(string.Format("</{0}>","table"));
+            sb.Append(string.Format(ConstEmailDef.Node_Finl, ConstEmailDef.Table));
             return sb.ToString();
         }
     }

@@ -23,12 +23,12 @@ namespace PrilaNor.BISuit.Utilities.Email
             int _iEnd = 0;
             bool hasID = false;
 
-            string sRowTemplate = PickupSegement(_mailBodyContentScript, "tr", 0,true,out _iStart,out _iEnd);
+            string sRowTemplate = PickupSegement(_mailBodyContentScript, ConstEmailDef.Table_Tr, 0,true,out _iStart,out _iEnd);
             if (_iStart < 0)
             {
                 return _mailBodyContentScript;
             }
-            if (sRowTemplate.IndexOf("$ID$") > -1)
+            if (sRowTemplate.IndexOf(ConstEmailDef.ROW_ID) > -1)
             {
                 hasID = true;
             }
@@ -76,7 +76,7 @@ namespace PrilaNor.BISuit.Utilities.Email
 
                 if (hasID)
                 {
-                    sTempRow = sTempRow.Replace("$ID$", iRowIndex.ToString());
+                    sTempRow = sTempRow.Replace(ConstEmailDef.ROW_ID, iRowIndex.ToString());
                 }
 
                 sb.Append(sTempRow);
@@ -98,20 +98,20 @@ namespace PrilaNor.BISuit.Utilities.Email
 
             do
             {
-                iStart = rowTemplate.IndexOf("{{", iStart);
+                iStart = rowTemplate.IndexOf(ConstEmailDef.Var_Pre, iStart);
                 if (iStart > -1)
                 {
-                    iEnd = rowTemplate.IndexOf("}}", iStart + 1);
+                    iEnd = rowTemplate.IndexOf(ConstEmailDef.Var_Finl, iStart + 1);
                     if (iStart > -1 && iEnd > iStart)
                     {
-                        string sItemContent = rowTemplate.Substring(iStart + "{{".Length, iEnd - iStart - "{{".Length);
+                        string sItemContent = rowTemplate.Substring(iStart + ConstEmailDef.Var_Pre.Length, iEnd - iStart - ConstEmailDef.Var_Pre.Length);
                         if (!string.IsNullOrWhiteSpace(sItemContent))
                         {
 
                             typBaseicCellItem item = new typBaseicCellItem();
 
                             item.mStartPosition = iStart;
-                            item.mEndPosition = iEnd + "}}".Length;
+                            item.mEndPosition = iEnd + ConstEmailDef.Var_Finl.Length;
                             string[] fldInfo = sItemContent.Split(new char[] { '|' });
                             if(fldInfo != null && fldInfo.Length > 0)
                             {

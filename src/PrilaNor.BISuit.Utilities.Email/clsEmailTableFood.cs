@@ -156,16 +156,16 @@ namespace PrilaNor.BISuit.Utilities.Email
             int iMarkEndPos = 0;
             do
             {
-                iStartPos = functionScript.IndexOf(string.Format("<{0}", funMark), iStartPos);
+                iStartPos = functionScript.IndexOf(string.Format(ConstEmailDef.Node_Pre, funMark), iStartPos);
                 if (iStartPos > -1)
                 {
-                    iEndPos = functionScript.IndexOf(">", iStartPos + 1);
-                    iMarkEndPos = iEndPos > -1 ? functionScript.IndexOf(string.Format("</{0}>", funMark), iEndPos) : -1;
+                    iEndPos = functionScript.IndexOf(ConstEmailDef.Mark_Right, iStartPos + 1);
+                    iMarkEndPos = iEndPos > -1 ? functionScript.IndexOf(string.Format(ConstEmailDef.Node_Finl, funMark), iEndPos) : -1;
                     if (iStartPos > -1 && iEndPos > iStartPos && iMarkEndPos > iEndPos)
                     {
                         typFoodFunCellItem item = new typFoodFunCellItem();
                         item.mStartPosition = iStartPos;
-                        item.mEndPosition = iMarkEndPos + string.Format("</{0}>", funMark).Length;
+                        item.mEndPosition = iMarkEndPos + string.Format(ConstEmailDef.Node_Finl, funMark).Length;
                         string rowContent = functionScript.Substring(iStartPos + 1 + funMark.Length, iEndPos - iStartPos - 1 - funMark.Length).Trim();
                         if (!string.IsNullOrWhiteSpace(rowContent))
                         {
