@@ -17,7 +17,7 @@ namespace PrilaNor.BISuit.Utilities.Email
 
         public const string Table = "table";
         public const string TableHead = "thead";
-        public const string TableFood = "tfoot";
+        public const string TableFoot = "tfoot";
         public const string TableBody = "tbody";
         public const string Table_Tr = "tr";
         public const string Table_Td = "td";
@@ -88,11 +88,11 @@ namespace PrilaNor.BISuit.Utilities.Email
         }
     }
 
-    public class typFoodFunCellItem : typBaseicCellItem
+    public class typFootFunCellItem : typBaseicCellItem
     {
         public int _iCount = 0;
         public string mFunType = string.Empty;
-        public typFoodFunCellItem()
+        public typFootFunCellItem()
         {
 
         }

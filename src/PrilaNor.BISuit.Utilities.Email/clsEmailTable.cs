@@ -22,8 +22,8 @@ namespace PrilaNor.BISuit.Utilities.Email
             sb.Append(objEmailHead.ToString());
             clsEmailTableBody objEmailBody = new clsEmailTableBody(PickupSegement(_mailTableContent, ConstEmailDef.TableBody, 0,false),_tblData);
             sb.Append(objEmailBody.ToString());
-            clsEmailTableFood objEmailFood = new clsEmailTableFood(PickupSegement(_mailTableContent, ConstEmailDef.TableFood, 0,false),_tblData);
-            sb.Append(objEmailFood.ToString());
+            clsEmailTableFoot objEmailFoot = new clsEmailTableFoot(PickupSegement(_mailTableContent, ConstEmailDef.TableFoot, 0,false),_tblData);
+            sb.Append(objEmailFoot.ToString());
             sb.Append(string.Format(ConstEmailDef.Node_Finl, ConstEmailDef.Table));
             return sb.ToString();
         }

@@ -3,14 +3,14 @@ using System.Linq;
 
 namespace PrilaNor.BISuit.Utilities.Email
 {
-    public class clsEmailTableFood : clsEmailBasicParser
+    public class clsEmailTableFoot : clsEmailBasicParser
     {
         DataTable _tblData;
-        string _mailFoodContentScript = string.Empty;
-        string _foodRowScript = string.Empty;
-        public clsEmailTableFood(string mailFoodContent, DataTable tblData)
+        string _mailFootContentScript = string.Empty;
+        string _footRowScript = string.Empty;
+        public clsEmailTableFoot(string mailFootContent, DataTable tblData)
         {
-            this._mailFoodContentScript = mailFoodContent;
+            this._mailFootContentScript = mailFootContent;
             this._tblData = tblData;
         }
 
@@ -18,29 +18,29 @@ namespace PrilaNor.BISuit.Utilities.Email
         {
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
             int iPos = 0;
-            int iFoodTagLength = 0;
+            int iFootTagLength = 0;
             bool flgFound = true;
             do
             {
-                _foodRowScript = PickupSegement(_mailFoodContentScript, ConstEmailDef.Table_Tr,
-                    0, true, out iPos, out iFoodTagLength);
-                if (!string.IsNullOrWhiteSpace(_foodRowScript) && flgFound)
+                _footRowScript = PickupSegement(_mailFootContentScript, ConstEmailDef.Table_Tr,
+                    0, true, out iPos, out iFootTagLength);
+                if (!string.IsNullOrWhiteSpace(_footRowScript) && flgFound)
                 {
-                    builder.Append(_mailFoodContentScript.Substring(0, iPos));
-                    _mailFoodContentScript = _mailFoodContentScript.Substring(iPos);
+                    builder.Append(_mailFootContentScript.Substring(0, iPos));
+                    _mailFootContentScript = _mailFootContentScript.Substring(iPos);
                     flgFound = false;
                 }
 
-                if (!string.IsNullOrWhiteSpace(_foodRowScript))
+                if (!string.IsNullOrWhiteSpace(_footRowScript))
                 {
-                    _mailFoodContentScript = _mailFoodContentScript.Replace(_foodRowScript, string.Empty);
-                    var avgItems = PickupFoodFunItems(_foodRowScript, ConstEmailDef.GT_AVG, out _foodRowScript);
-                    var sumItems = PickupFoodFunItems(_foodRowScript, ConstEmailDef.GT_SUM, out _foodRowScript);
-                    var cntItems = PickupFoodFunItems(_foodRowScript, ConstEmailDef.GT_COUNT, out _foodRowScript);
-                    var maxItems = PickupFoodFunItems(_foodRowScript, ConstEmailDef.GT_MAX, out _foodRowScript);
-                    var minItems = PickupFoodFunItems(_foodRowScript, ConstEmailDef.GT_MIN, out _foodRowScript);
-                    System.Collections.Generic.List<typFoodFunCellItem> tfItems =
-                        new System.Collections.Generic.List<typFoodFunCellItem>();
+                    _mailFootContentScript = _mailFootContentScript.Replace(_footRowScript, string.Empty);
+                    var avgItems = PickupFootFunItems(_footRowScript, ConstEmailDef.GT_AVG, out _footRowScript);
+                    var sumItems = PickupFootFunItems(_footRowScript, ConstEmailDef.GT_SUM, out _footRowScript);
+                    var cntItems = PickupFootFunItems(_footRowScript, ConstEmailDef.GT_COUNT, out _footRowScript);
+                    var maxItems = PickupFootFunItems(_footRowScript, ConstEmailDef.GT_MAX, out _footRowScript);
+                    var minItems = PickupFootFunItems(_footRowScript, ConstEmailDef.GT_MIN, out _footRowScript);
+                    System.Collections.Generic.List<typFootFunCellItem> tfItems =
+                        new System.Collections.Generic.List<typFootFunCellItem>();
                     tfItems = tfItems.Concat(avgItems).ToList();
                     tfItems = tfItems.Concat(sumItems).ToList();
                     tfItems = tfItems.Concat(cntItems).ToList();
@@ -137,20 +137,20 @@ namespace PrilaNor.BISuit.Utilities.Email
 
                     foreach (var item in tfItems)
                     {
-                        _foodRowScript = _foodRowScript.Replace(item.mKeyID, item.ToString());
+                        _footRowScript = _footRowScript.Replace(item.mKeyID, item.ToString());
                     }
 
-                    builder.Append(_foodRowScript);
+                    builder.Append(_footRowScript);
                 }
-            } while (!string.IsNullOrWhiteSpace(_foodRowScript));
+            } while (!string.IsNullOrWhiteSpace(_footRowScript));
 
-            builder.Append(_mailFoodContentScript);
+            builder.Append(_mailFootContentScript);
             return builder.ToString();
         }
 
-        public System.Collections.Generic.List<typFoodFunCellItem> PickupFoodFunItems(string functionScript, string funMark, out string updatedFunScript)
+        public System.Collections.Generic.List<typFootFunCellItem> PickupFootFunItems(string functionScript, string funMark, out string updatedFunScript)
         {
-            System.Collections.Generic.List<typFoodFunCellItem> itms = new System.Collections.Generic.List<typFoodFunCellItem>();
+            System.Collections.Generic.List<typFootFunCellItem> itms = new System.Collections.Generic.List<typFootFunCellItem>();
             int iStartPos = 0;
             int iEndPos = 0;
             int iMarkEndPos = 0;
@@ -163,14 +163,14 @@ namespace PrilaNor.BISuit.Utilities.Email
                     iMarkEndPos = iEndPos > -1 ? functionScript.IndexOf(string.Format(ConstEmailDef.Node_Finl, funMark), iEndPos) : -1;
                     if (iStartPos > -1 && iEndPos > iStartPos && iMarkEndPos > iEndPos)
                     {
-                        typFoodFunCellItem item = new typFoodFunCellItem();
+                        typFootFunCellItem item = new typFootFunCellItem();
                         item.mStartPosition = iStartPos;
                         item.mEndPosition = iMarkEndPos + string.Format(ConstEmailDef.Node_Finl, funMark).Length;
                         string rowContent = functionScript.Substring(iStartPos + 1 + funMark.Length, iEndPos - iStartPos - 1 - funMark.Length).Trim();
                         if (!string.IsNullOrWhiteSpace(rowContent))
                         {
                             item.mFunType = funMark;
-                            var allValueFields = PickUpFoodField(rowContent);
+                            var allValueFields = PickUpFootField(rowContent);
                             if (!string.IsNullOrWhiteSpace(allValueFields))
                             {
                                 var valueItems = allValueFields.Split(new char[] { '|' });
@@ -198,7 +198,7 @@ namespace PrilaNor.BISuit.Utilities.Email
             updatedFunScript = functionScript;
             return itms;
         }
-        public string PickUpFoodField(string fieldComponent)
+        public string PickUpFootField(string fieldComponent)
         {
             int iStartPos = 0;
             int iEndPos = 0;
