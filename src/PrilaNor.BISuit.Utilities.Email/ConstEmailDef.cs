@@ -27,7 +27,7 @@ namespace PrilaNor.BISuit.Utilities.Email
 
         public const string Mark_Left = "<";
         public const string Mark_Right = ">";
-        public const string Mart_RClose = "/>";
+        public const string Mark_RClose = "/>";
 
         public const string Var_Pre = "{{";
         public const string Var_Finl = "}}";
@@ -40,7 +40,7 @@ namespace PrilaNor.BISuit.Utilities.Email
 
         public const string ROW_ID = "$ID$";
     }
-    public class typBaseicCellItem
+    public class typBasicCellItem
     {
         public string mKeyID { get; set; }
         public int mStartPosition = 0;
@@ -53,7 +53,7 @@ namespace PrilaNor.BISuit.Utilities.Email
         public System.DateTime _dtValue = System.DateTime.MinValue;
         public string _sValue = string.Empty;
 
-        public typBaseicCellItem()
+        public typBasicCellItem()
         {
             this.mKeyID = string.Format("${0}$", System.Guid.NewGuid().ToString().Replace("-", string.Empty));
         }
@@ -88,7 +88,7 @@ namespace PrilaNor.BISuit.Utilities.Email
         }
     }
 
-    public class typFootFunCellItem : typBaseicCellItem
+    public class typFootFunCellItem : typBasicCellItem
     {
         public int _iCount = 0;
         public string mFunType = string.Empty;

@@ -35,9 +35,9 @@ namespace PrilaNor.BISuit.Utilities.Email
 
             sb.Append(_mailBodyContentScript.Substring(0, _iStart));
 
-            List<typBaseicCellItem> arCells = PickupRowFldItems(sRowTemplate,out sRowTemplate);
+            List<typBasicCellItem> arCells = PickupRowFldItems(sRowTemplate,out sRowTemplate);
 
-            foreach (typBaseicCellItem item in arCells)
+            foreach (typBasicCellItem item in arCells)
             {
                 if (_tblData.Columns.Contains(item.mFldName))
                 {
@@ -53,7 +53,7 @@ namespace PrilaNor.BISuit.Utilities.Email
             foreach (DataRow drRaw in _tblData.Rows)
             {
                 string sTempRow = sRowTemplate;
-                foreach (typBaseicCellItem item in arCells)
+                foreach (typBasicCellItem item in arCells)
                 {
                     if (drRaw[item.mFldName] == DBNull.Value)
                     {
@@ -89,10 +89,10 @@ namespace PrilaNor.BISuit.Utilities.Email
             return sb.ToString();
         }
 
-        private List<typBaseicCellItem> PickupRowFldItems(string rowTemplate,out string updateRowTemplate)
+        private List<typBasicCellItem> PickupRowFldItems(string rowTemplate,out string updateRowTemplate)
         {
             updateRowTemplate = string.Empty;
-            List<typBaseicCellItem> keyList = new List<typBaseicCellItem>();
+            List<typBasicCellItem> keyList = new List<typBasicCellItem>();
             int iStart = 0;
             int iEnd = 0;
 
@@ -108,7 +108,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                         if (!string.IsNullOrWhiteSpace(sItemContent))
                         {
 
-                            typBaseicCellItem item = new typBaseicCellItem();
+                            typBasicCellItem item = new typBasicCellItem();
 
                             item.mStartPosition = iStart;
                             item.mEndPosition = iEnd + ConstEmailDef.Var_Finl.Length;
