@@ -3,7 +3,6 @@ using OfficeOpenXml.Drawing.Chart;
 using OfficeOpenXml.Table;
 using System.Reflection.Emit;
 using OfficeOpenXml;
-using PrilaNor.BISuit.Framework.Utilities;
 
 
 namespace PrilaNor.BISuit.Utilities.Excel
