@@ -95,9 +95,9 @@ namespace PrilaNor.BISuit.FileAccess
             Stream resStream = webResponse == null ? null : webResponse.GetResponseStream();
             if (resStream != null)
             {
-                using (StreamReader sr_1 = new StreamReader(resStream, Encoding.UTF8))
+                using (StreamReader sr = new StreamReader(resStream, Encoding.UTF8))
                 {
-                    errMsg = JObject.Parse(sr_1.ReadToEnd())["error"]["message"]["value"].ToString();
+                    errMsg = JObject.Parse(sr.ReadToEnd())["error"]["message"]["value"].ToString();
                 }
             }
 

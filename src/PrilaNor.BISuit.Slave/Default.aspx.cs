@@ -26,7 +26,7 @@ namespace PrilaNor.BISuit.Slave
                 BISuitServiceDefineSection _section = BISuitServiceDefineSection.GetConfig();
                 foreach (TaskCategoryItem _adapterConfig in _section.ServiceProviderConfig)
                 {
-                    bool _registerScceess = true;
+                    bool _registerSuccess = true;
                     string _registerMessage = string.Empty;
                     try
                     {
@@ -36,13 +36,13 @@ namespace PrilaNor.BISuit.Slave
                     }
                     catch (Exception ex)
                     {
-                        _registerScceess = false;
+                        _registerSuccess = false;
                         _registerMessage = ex.Message;
                     }
 
                     sbSvcMsg.AppendLine(string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td>{4}</td><td>{5}</td></tr>",
                         count.ToString(), _adapterConfig.ServiceCategory, _adapterConfig.TaskCategory, string.Format("{0}/{1}", _svcHostURL, _adapterConfig.ServiceInvokeURL),
-                        _adapterConfig.InvokeMethod, _registerScceess == true ? "Registerred" : _registerMessage));
+                        _adapterConfig.InvokeMethod, _registerSuccess == true ? "Registerred" : _registerMessage));
                     count++;
                 }
                 sbSvcMsg.AppendLine("</table>");

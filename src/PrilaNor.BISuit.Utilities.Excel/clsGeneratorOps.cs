@@ -121,7 +121,7 @@ namespace PrilaNor.BISuit.Utilities.Excel
                                                                            strPreScript,
                                                                            ref strPreScript);
 
-                if ((!string.IsNullOrWhiteSpace(strPreScript)))
+                if (!string.IsNullOrWhiteSpace(strPreScript))
                 {
                     this._ObjExecProvider.CheckExecTaskDataVersionIsAligned(execTaskID, intTaskDataVersion);
                     try
@@ -191,12 +191,12 @@ namespace PrilaNor.BISuit.Utilities.Excel
                 }
                 
                 // 5. 将生成好的文件发布到最终目的地文件夹内
-                htbResults = this.MoveReportFileToProdcutFolder(execCaseID,
+                htbResults = this.MoveReportFileToProductFolder(execCaseID,
                                                                 execTaskID,
                                                                 generatorInfo);
 
                 // 6. 执行收尾脚本
-                if ((!string.IsNullOrWhiteSpace(strFinScript)))
+                if (!string.IsNullOrWhiteSpace(strFinScript))
                 {
                     this._ObjExecProvider.CheckExecTaskDataVersionIsAligned(execTaskID, intTaskDataVersion);
                     try
@@ -1007,7 +1007,7 @@ namespace PrilaNor.BISuit.Utilities.Excel
         #endregion
 
         #region 移动生成的报表到指定文件夹
-        private Hashtable MoveReportFileToProdcutFolder(string execCaseID,
+        private Hashtable MoveReportFileToProductFolder(string execCaseID,
                                                         string execTaskID,
                                                         typSupportForCommonGenerator generatorInfo)
         {

@@ -56,14 +56,14 @@ namespace PrilaNor.BISuit.Utilities.ShareFolder
 
         public override void CreateFolder(string subFolderName)
         {
-            string[] arrFolers=clsString.CombinePathWithChar(_relativedSubFolderName,subFolderName,'\\').Split(new char[]{'\\','/'},StringSplitOptions.RemoveEmptyEntries);
-            if(arrFolers!=null && arrFolers.Length>0)
+            string[] arrFolders=clsString.CombinePathWithChar(_relativedSubFolderName,subFolderName,'\\').Split(new char[]{'\\','/'},StringSplitOptions.RemoveEmptyEntries);
+            if(arrFolders!=null && arrFolders.Length>0)
             {
                 string curLocation = String.Empty;
-                for(int i=0;i<arrFolers.Length;i++)
+                for(int i=0;i<arrFolders.Length;i++)
                 {
                     //计算总的目录
-                    curLocation = clsString.CombinePathWithChar(curLocation, arrFolers[i], '\\');
+                    curLocation = clsString.CombinePathWithChar(curLocation, arrFolders[i], '\\');
 
                     string curFolder= _objSF.CONST_Header_ShareFolder+clsString.CombinePathWithChar(_rootFolderName,curLocation,'\\');
                     if (!Directory.Exists(curFolder))
@@ -83,7 +83,7 @@ namespace PrilaNor.BISuit.Utilities.ShareFolder
         public override int UploadFile(string dstFolderName, string fileName, byte[] arrFileContent, bool isOverwriteExistingFile)
         {
             //std the folder location
-            dstFolderName = clsString.StdPathWithSplitChar(dstFolderName,'\\'.ToString());
+            dstFolderName = clsString.StdPathWithSplitChar(dstFolderName, "\\");
 
             //compute the full distination folder.
             string fullFolderName=clsString.CombinePathWithChar(_relativedSubFolderName, dstFolderName, '\\');
