@@ -201,10 +201,10 @@ namespace PrilaNor.BISuit.Utilities.Email
                     }
 
                     SmtpClient smp = new SmtpClient();
-                    smp.Host = (sEmailSMTPServer);
+                    smp.Host = sEmailSMTPServer;
                     smp.DeliveryMethod = SmtpDeliveryMethod.Network;
                     smp.Timeout = 1000000;
-                    smp.EnableSsl = iIsSSL > 0 ? true : false;
+                    smp.EnableSsl = iIsSSL > 0;
                     smp.Port = iEmailPort > 0 ? iEmailPort : 25;
                     if(!string.IsNullOrWhiteSpace(sCredAcc))
                     {
@@ -307,7 +307,7 @@ namespace PrilaNor.BISuit.Utilities.Email
                     if (!string.IsNullOrEmpty(sImgFileName) && bodyContent.IndexOf(sImgFileName) > -1)
                     {
                         LinkedResource resLogo = new LinkedResource(new System.IO.MemoryStream(bImgByteData));
-                        string sID = string.Format("img_{0}".Replace("{0}", i.ToString()), new object[] { });
+                        string sID = string.Format("img_{0}", i);
                         resLogo.ContentId = sID;
                         bodyContent = bodyContent.Replace(sImgFileName, string.Format("\"cid:{0}\"", sID));
                         resources.Add(resLogo);

@@ -78,8 +78,8 @@ namespace PrilaNor.BISuit.Utilities.File
                         fileCopyID = clsArrayOpr.GetHashTableString(objDetail, "FileCopyID");
                         dstFolderPattern = clsArrayOpr.GetHashTableString(objDetail, "DstFolderPattern");
                         fileFilters = clsArrayOpr.GetHashTableString(objDetail, "FileFilters");
-                        isIncludedSubFolder = clsArrayOpr.GetHashTableInt(objDetail, "IsIncludedSubFolder") > 0 ? true : false;
-                        isOverwrite = clsArrayOpr.GetHashTableInt(objDetail, "IsOverwrite") > 0 ? true : false;
+                        isIncludedSubFolder = clsArrayOpr.GetHashTableInt(objDetail, "IsIncludedSubFolder") > 0;
+                        isOverwrite = clsArrayOpr.GetHashTableInt(objDetail, "IsOverwrite") > 0;
                     }
                     else
                         throw new clsException(funcName, "", "Invalid File Copy TaskID");
@@ -209,7 +209,7 @@ namespace PrilaNor.BISuit.Utilities.File
                             Record_SvcOpsLog(enuServiceCategory.ActiveTask.ToString(), taskCategory
                                 , execCaseID, execTaskID, designTaskID, taskName, funcName, ""
                                 , dataVersion, enuTaskStatusCategory.Completed.ToString()
-                                , string.Format("Scanning"), 0);
+                                , "Scanning", 0);
 
                             //in order to scan the sub folders included in the folder and get the files.
                             List<clsFolderInfo> scanResult = srcFileAccess.GetFileList(srcSubFolderName

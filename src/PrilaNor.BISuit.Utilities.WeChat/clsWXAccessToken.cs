@@ -34,7 +34,7 @@ namespace PrilaNor.BISuit.Utilities.WeChat
 
         public void ReNewToken(bool forceRenew)
         {
-            if (!this.IsAvailable() | forceRenew)
+            if (!this.IsAvailable() || forceRenew)
             {
                 if (!string.IsNullOrWhiteSpace(this.mCorpId) && !string.IsNullOrWhiteSpace(this.mCorpSecret)
                     && !string.IsNullOrWhiteSpace(this.mAccessTokenServiceURL))

@@ -203,7 +203,7 @@ namespace PrilaNor.BISuit.Utilities.WeChat
                             name = _strMsg_Task_Btn1_Name.Replace(Environment.NewLine, string.Empty),
                             replace_name = _strMsg_Task_Btn1_Replace_Name.Replace(Environment.NewLine, string.Empty),
                             color = _strMsg_Task_Btn1_Color.Replace(Environment.NewLine, string.Empty),
-                            is_bold = string.Equals(_strMsg_Task_Btn1_IsBold, "1") ? true : false
+                            is_bold = string.Equals(_strMsg_Task_Btn1_IsBold, "1")
                         });
                         _taskCardMsg.taskcard.btn.Add(new clsContentTaskCardBtn()
                         {
@@ -211,7 +211,7 @@ namespace PrilaNor.BISuit.Utilities.WeChat
                             name = _strMsg_Task_Btn2_Name.Replace(Environment.NewLine, string.Empty),
                             replace_name = _strMsg_Task_Btn2_Replace_Name.Replace(Environment.NewLine, string.Empty),
                             color = _strMsg_Task_Btn2_Color.Replace(Environment.NewLine, string.Empty),
-                            is_bold = string.Equals(_strMsg_Task_Btn2_IsBold, "1") ? true : false
+                            is_bold = string.Equals(_strMsg_Task_Btn2_IsBold, "1")
                         });
 
                         _objMsg = _taskCardMsg;
@@ -410,7 +410,7 @@ namespace PrilaNor.BISuit.Utilities.WeChat
             if (!string.IsNullOrWhiteSpace(_url))
             {
                 this._objWXOpr.objAccessToken.ReNewToken();
-                _url = _url.Replace(@"{ACCESS_TOKEN}", this._objWXOpr.objAccessToken.mACCESS_TOKEN).Replace(@"{TYPE}", fileType.ToString());
+                _url = _url.Replace(clsWXServiceSupportBasic.CONST_AccessToken, this._objWXOpr.objAccessToken.mACCESS_TOKEN).Replace(clsWXServiceSupportBasic.CONST_Type, fileType.ToString());
                 clsRestHelper _restHelper = new clsRestHelper(_url, enuHttpVerb.POST, enuHttpContentType.FormData);
                 _restHelper.PostDataBytes = _fileData;
                 _restHelper.PostHeader = string.Format(@"name=""media"";filename=""{0}"";filelength={1}", _filename, _fileData.Length);
